@@ -160,7 +160,7 @@ internal static class HostJail
         var ret = Core.JailReturn.Choose(
             new[] { who.transform.position.x, who.transform.position.y, who.transform.position.z },
             new[] { cell.Center.x, cell.Center.y, cell.Center.z },
-            returning ? new[] { last.back.x, last.back.y, last.back.z } : null, keepLast: false);
+            returning ? new[] { last.back.x, last.back.y, last.back.z } : null, cellOpen: false);
         // True only when Choose handed back the remembered point itself; only then is its old
         // facing kept as well.
         bool back_is_last = returning && ret[0] == last.back.x && ret[1] == last.back.y && ret[2] == last.back.z;
@@ -299,7 +299,7 @@ internal static class HostJail
         {
             if (!SemiFunc.IsMultiplayer())
             {
-                if (up) JailBars.Show(cell.BarsAt, cell.Axis, cell.Width, cell.Height, removable: true);
+                if (up) JailBars.Show(cell.BarsAt, cell.Axis, cell.Width, cell.Height, solid: true);
                 else JailBars.Hide(false);
                 return;
             }

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using BradeVan.Core;
-using BradeVan.Core.Stand;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.AI;
@@ -76,6 +75,27 @@ namespace BradeVan
                     : command == "hapis_kisalt" ? "−" + JailTime.Label(amount) : "kurtarıldı");
             }
             catch (Exception e) { Plugin.Log.LogWarning("/hapis çalışmadı: " + e.Message); }
+        }
+
+        /// <summary>
+        /// True while the game's pause (escape) menu is MenuManager's open page. The two fields
+        /// are bound once; when they cannot be read the panel stays hidden.
+        /// </summary>
+        static bool EscOpen()
+        {
+            try
+            {
+                if (!pageIndexTried)
+                {
+                    pageIndexTried = true;
+                    pageIndex = AccessTools.FieldRefAccess<MenuManager, MenuPageIndex>("currentMenuPageIndex");
+                    page = AccessTools.FieldRefAccess<MenuManager, MenuPage>("currentMenuPage");
+                }
+                var menu = MenuManager.instance;
+                return menu != null && pageIndex != null && page != null
+                    && page(menu) != null && pageIndex(menu) == MenuPageIndex.Escape;
+            }
+            catch { return false; }
         }
 
         public static void Draw()

@@ -492,6 +492,7 @@ namespace BradeVan
 
         private void OnDestroy()
         {
+            server?.Dispose();
         }
     }
 }

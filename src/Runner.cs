@@ -108,9 +108,9 @@ namespace BradeVan
             // Route and pace are fixed here, from the host state last captured by Refresh, not
             // when the batch runs.
             Route route = Router.Decide(cmd.Def, masterOrSolo, (HostMod)hostModState);
-            // Only BurstKind.Merge commands pass a merge function. All others pass null.
+            // Only combining bursts (Sum, Once) pass a merge function. All others pass null.
             Func<Batch, Batch, Batch> merge =
-                (Catalog.BurstOf(cmd.Def) == BurstKind.Merge)
+                (Catalog.BurstOf(cmd.Def) != Burst.None)
                     ? (Func<Batch, Batch, Batch>)Batch.Merge : null;
             double pace = route == Route.AskHost
                 ? Catalog.GuestPaceSeconds(cmd.Def, hostVersion)
@@ -1230,7 +1230,7 @@ namespace BradeVan
             EnemyLook.Arrived(view, seconds, setter == PhotonNetwork.LocalPlayer.ActorNumber);
         }
 
-        public void Toast(string who, string what, bool warning, string key = null, int count = 1)
+        public void Toast(string who, string what, bool warning = false, string key = null, int count = 1)
         {
             // Only the enqueue happens on the calling thread, so Toast can be called from the
             // command server. Time.unscaledTime and the card list are touched only when Update

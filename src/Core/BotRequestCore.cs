@@ -19,6 +19,7 @@ namespace BradeVan.Core
         Missing,
         OtherVersion,
         Closed,
+        None,
     }
 
     /// <summary>
