@@ -99,6 +99,7 @@ internal static partial class GameWorld
         Camera.main = camera;
         BuildPlayers();
         BuildLights();
+        BuildTruckAndPaths();
         BuildLevelParts();
         camera.transform.SetParent(SemiFunc.PlayerAvatarLocal()?.transform, false);
         camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
@@ -168,6 +169,50 @@ internal static partial class GameWorld
             prop.Set(lamp.AddComponent<Light>());
             LightManager.instance.Lights.Add(prop);
         }
+    }
+
+    /// <summary>
+    /// The truck the level starts by (walls, floor and roof as box colliders, its door, safe spawn
+    /// point and screen), and path points every 6 m over the flat level around it.
+    /// </summary>
+    static void BuildTruckAndPaths()
+    {
+        var truck = new GameObject("Kamyon");
+        truck.transform.position = new Vector3(0f, 0f, -10f);
+        void Wall(string name, Vector3 at, Vector3 size)
+        {
+            var w = new GameObject(name);
+            w.transform.SetParent(truck.transform, false);
+            w.transform.localPosition = at;
+            w.AddComponent<BoxCollider>().size = size;
+        }
+        Wall("Zemin", new Vector3(0f, -0.25f, 0f), new Vector3(3f, 0.5f, 7f));
+        Wall("Arka Duvar", new Vector3(0f, 1.3f, -3.1f), new Vector3(3f, 2.6f, 0.2f));
+        Wall("Sol Duvar", new Vector3(-1.6f, 1.3f, 0f), new Vector3(0.2f, 2.6f, 6.4f));
+        Wall("Sağ Duvar", new Vector3(1.6f, 1.3f, 0f), new Vector3(0.2f, 2.6f, 6.4f));
+        Wall("Tavan", new Vector3(0f, 2.7f, 0f), new Vector3(3f, 0.2f, 6.4f));
+        var spawn = new GameObject("Kamyon Güvenli Nokta");
+        spawn.transform.SetParent(truck.transform, false);
+        TruckSafetySpawnPoint.instance = spawn.AddComponent<TruckSafetySpawnPoint>();
+        var door = new GameObject("Kamyon Kapısı");
+        door.transform.SetParent(truck.transform, false);
+        door.transform.localPosition = new Vector3(0f, 1f, 3.4f);
+        door.AddComponent<TruckDoor>();
+        var screen = new GameObject("Kamyon Ekranı");
+        screen.transform.SetParent(truck.transform, false);
+        screen.AddComponent<TruckScreenText>();
+        var paths = new GameObject("Yol Noktaları");
+        for (int x = -30; x <= 30; x += 6)
+            for (int z = -30; z <= 30; z += 6)
+            {
+                var at = new Vector3(x, 0f, z);
+                var point = new GameObject($"Yol {x},{z}");
+                point.transform.SetParent(paths.transform, false);
+                point.transform.position = at;
+                var lp = point.AddComponent<LevelPoint>();
+                lp.Set(Vector3.Distance(at, truck.transform.position) < 5f, Vector3.Distance(at, new Vector3(0f, 0f, 2f)) < 8f);
+                LevelGenerator.Instance.LevelPathPoints.Add(lp);
+            }
     }
 
     /// <summary>The level finishes generating a frame after it loads, then the game goes to Main.</summary>
