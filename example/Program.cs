@@ -4,28 +4,33 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Threading;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
+// LocalApplicationData always exists on the game's machine; here XDG_DATA_HOME may name a new folder.
+Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 var root = args.Length > 0 ? args[0] : Environment.GetEnvironmentVariable("BRADEVAN_ROOT") ?? "oyun";
 Chainloader.Start(root, typeof(BradeVan.Plugin).Assembly);
 GameWorld.Boot();
 
-var quit = false;
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; quit = true; };
+// Ctrl+C, a stop signal (kill) and the end of the input all end the game as closing it does.
+var quit = new CancellationTokenSource();
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; quit.Cancel(); };
+using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; quit.Cancel(); });
 new Thread(() =>
 {
     string line;
     while ((line = Console.ReadLine()) != null)
         if (!Hand(line.Trim())) break;
-    quit = true;
+    quit.Cancel();
 }) { IsBackground = true }.Start();
 
 var clock = Stopwatch.StartNew();
 var last = 0.0;
-while (!quit)
+while (!quit.IsCancellationRequested)
 {
     var now = clock.Elapsed.TotalSeconds;
     EngineLoop.Step(now - last);
