@@ -17,22 +17,22 @@ namespace BepInEx
     public sealed class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
-        public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
+        internal string GUID { get; }
+        internal string Name { get; }
+        internal string Version { get; }
     }
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
+        internal BepInPlugin Metadata { get; set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
+        internal BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Paths
     {
         public static string BepInExRootPath { get; internal set; } = Path.GetFullPath("BepInEx");
-        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        internal static string ConfigPath => Path.Combine(BepInExRootPath, "config");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -53,7 +53,7 @@ namespace BepInEx
 
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    internal static class Chainloader
     {
         public static GameObject ManagerObject { get; private set; }
         public static readonly List<PluginInfo> Plugins = new List<PluginInfo>();
@@ -87,7 +87,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    internal enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
 
     public class ManualLogSource
     {
@@ -96,7 +96,7 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
-        public void Log(LogLevel level, object data)
+        internal void Log(LogLevel level, object data)
         {
             var line = $"[{level,-7}:{SourceName,10}] {data}";
             lock (write)
@@ -109,7 +109,7 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        internal void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 }
 
@@ -149,7 +149,7 @@ namespace BepInEx.Configuration
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         readonly Dictionary<(string, string), string> read = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        internal ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             path = configPath;
             owner = ownerMetadata;

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static class EngineLoop
+    internal static class EngineLoop
     {
         internal static readonly List<Object> destroyQueue = new List<Object>();
         internal static long frameCount;
