@@ -36,6 +36,8 @@ namespace BradeVan.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
             Environment.SetEnvironmentVariable("BRADEVAN_SECRET", Secret);
             Directory.CreateDirectory(Path.Combine(Root, "config"));
+            // LocalApplicationData must exist, or .NET names none and calisan.json lands in the working folder.
+            Directory.CreateDirectory(Data);
             File.WriteAllText(Path.Combine(Root, "config", Plugin.Guid + ".cfg"), $"[Bağlantı]\nPort = {Port}\n");
             var tee = new Tee(Console.Out, output);
             Console.SetOut(tee);
