@@ -116,7 +116,7 @@ namespace UnityEngine.InputSystem
         public KeyControl this[Key key] { get { if (!keys.TryGetValue(key, out var k)) keys[key] = k = new KeyControl(); return k; } }
 
         /// <summary>Presses the key on the next frame.</summary>
-        public void Press(Key key) { lock (pending) pending.Add(key); }
+        internal void Press(Key key) { lock (pending) pending.Add(key); }
 
         void NextFrame()
         {

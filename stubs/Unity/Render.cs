@@ -67,6 +67,8 @@ namespace UnityEngine
         public Texture2D(int width, int height) { w = width; h = height; pixels = new Color[width * height]; }
         public void SetPixel(int x, int y, Color c) => pixels[y * w + x] = c;
         public void Apply() { }
+        /// <summary>The texture's mean colour (a 1x1 texture: its one pixel).</summary>
+        internal Color Tint => new Color(pixels.Average(p => p.r), pixels.Average(p => p.g), pixels.Average(p => p.b), pixels.Average(p => p.a));
 
         /// <summary>A black PNG of the given size: the renderer is not rebuilt, so captures are blank.</summary>
         internal static byte[] BlankPng(int width, int height)
