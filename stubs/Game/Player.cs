@@ -16,11 +16,13 @@ public partial class PlayerAvatar : MonoBehaviour
     public PlayerHealth playerHealth;
     public PhysGrabber physGrabber;
 
+    /// <summary>He dies where he stands: the avatar is disabled and his head stays behind.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerDeath(int enemyIndex)
     {
         if (deadSet) return;
         deadSet = true;
+        isDisabled = true;
         if (playerDeathHead == null)
         {
             playerDeathHead = new GameObject("PlayerDeathHead").AddComponent<PlayerDeathHead>();
@@ -31,10 +33,12 @@ public partial class PlayerAvatar : MonoBehaviour
         GameWorld.Say($"{name} öldü (düşman {enemyIndex}), başı {transform.position} noktasında kaldı");
     }
 
+    /// <summary>Back where his head lies, with a quarter of his maximum health.</summary>
     public void Revive(bool revivedByTruck)
     {
         if (!deadSet) return;
         deadSet = false;
+        isDisabled = false;
         if (playerDeathHead != null)
         {
             transform.position = playerDeathHead.transform.position;
@@ -78,12 +82,19 @@ public partial class PlayerHealth : MonoBehaviour
 
     internal int Health => health;
     internal int MaxHealth => maxHealth;
+    internal bool Shielded => invincibleTimer > 0f;
     internal void SetHealth(int value) => health = value;
 
+    /// <summary>A hit lowers health unless the shield timer runs; at 0 he dies.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHead = false)
     {
-        if (invincibleTimer > 0f || damage <= 0 || playerAvatar.Dead) return;
+        if (damage <= 0 || playerAvatar.Dead) return;
+        if (invincibleTimer > 0f)
+        {
+            GameWorld.Say($"{playerAvatar.name} hasarı kalkana takıldı ({damage}), can {health}/{maxHealth}");
+            return;
+        }
         health = Mathf.Max(0, health - damage);
         GameWorld.Say($"{playerAvatar.name} hasar aldı: {damage} (düşman {enemyIndex}), can {health}/{maxHealth}");
         if (health <= 0) playerAvatar.PlayerDeath(enemyIndex);
@@ -104,9 +115,10 @@ public partial class PlayerHealth : MonoBehaviour
     public void InvincibleSet(float time)
     {
         invincibleTimer = time;
-        GameWorld.Say($"{playerAvatar.name} kalkan {time:0} sn");
+        GameWorld.Say($"{playerAvatar.name} kalkan {time:0.#} sn");
     }
 
+    /// <summary>The shield counts down in game time.</summary>
     private void Update()
     {
         if (invincibleTimer <= 0f) return;
@@ -123,15 +135,31 @@ public partial class PlayerTumble : MonoBehaviour
 
     public void TumbleSet(bool isTumbling, bool playerInput, bool keepHold = false)
     {
+        if (this.isTumbling == isTumbling) return;
         this.isTumbling = isTumbling;
         GameWorld.Say($"{playerAvatar.name} {(isTumbling ? "yere düştü" : "ayağa kalktı")}");
     }
 
     public void TumbleRequest(bool isTumbling, bool playerInput) => TumbleSet(isTumbling, playerInput);
     public void TumbleForce(Vector3 force) => GameWorld.Say($"{playerAvatar.name} yuvarlandı: {force}");
-    public void TumbleOverrideTime(float time) { overrideTime = time; if (time > 0f) GameWorld.Say($"{playerAvatar.name} {time:0} sn yerde kalacak"); }
-    private void OverrideTumbleHold(float time) => holdTime = time;
 
+    /// <summary>He cannot get up before this time is over.</summary>
+    public void TumbleOverrideTime(float time)
+    {
+        if (time <= 0f && overrideTime <= 0f) return;
+        overrideTime = Mathf.Max(0f, time);
+        GameWorld.Say(time > 0f ? $"{playerAvatar.name} {time:0.#} sn yerde kalacak" : $"{playerAvatar.name} yerde kalma süresi kalktı");
+    }
+
+    /// <summary>The host keeps him down for this time.</summary>
+    private void OverrideTumbleHold(float time)
+    {
+        if (time <= 0f && holdTime <= 0f) return;
+        holdTime = Mathf.Max(0f, time);
+        GameWorld.Say(time > 0f ? $"{playerAvatar.name} {time:0.#} sn yerde tutuluyor" : $"{playerAvatar.name} yerde tutulmuyor");
+    }
+
+    /// <summary>Both times run out in game time; then he gets up by himself.</summary>
     private void Update()
     {
         overrideTime = Mathf.Max(0f, overrideTime - Time.deltaTime);
@@ -150,24 +178,127 @@ public partial class PlayerController : MonoBehaviour
     public static PlayerController instance;
     public float EnergyStart = 40f;
     public float EnergyCurrent = 40f;
-    public float MoveSpeed = 1f;
+    public float MoveSpeed = 3f;
 
-    public void OverrideSpeed(float speedMulti, float time, float exclusiveMulti) => GameWorld.Say($"hız x{speedMulti:0.00}, {time:0.0} sn");
-    public void OverrideLookSpeed(float lookSpeed, float lerpIn, float lerpOut, float time) { }
-    public void OverrideAnimationSpeed(float animSpeedMulti, float lerpIn, float lerpOut, float time) { }
-    public void OverrideTimeScale(float timeScaleMulti, float time) => GameWorld.Say($"zaman x{timeScaleMulti:0.00}, {time:0.0} sn");
-    public void OverrideVoicePitch(float voicePitchMulti, float lerpIn, float lerpOut, float time) => GameWorld.Say($"ses perdesi x{voicePitchMulti:0.00}, {time:0.0} sn");
+    /// <summary>His own walking speed; MoveSpeed is this times the speed override.</summary>
+    internal const float WalkSpeed = 3f;
+    internal readonly Override Speed = new Override("yürüme hızı", f => $"{WalkSpeed * f:0.00}");
+    internal readonly Override Look = new Override("bakış hızı");
+    internal readonly Override Animation = new Override("animasyon hızı");
+    internal readonly Override TimeScale = new Override("zaman akışı");
+    internal readonly Override VoicePitch = new Override("ses perdesi");
+    float energySeen = 40f, scaleSet = 1f;
+    bool running = true;
+
+    public void OverrideSpeed(float speedMulti, float time, float exclusiveMulti) => Speed.Set(speedMulti, time);
+    public void OverrideLookSpeed(float lookSpeed, float lerpIn, float lerpOut, float time) => Look.Set(lookSpeed, time);
+    public void OverrideAnimationSpeed(float animSpeedMulti, float lerpIn, float lerpOut, float time) => Animation.Set(animSpeedMulti, time);
+    public void OverrideTimeScale(float timeScaleMulti, float time) => TimeScale.Set(timeScaleMulti, time);
+    public void OverrideVoicePitch(float voicePitchMulti, float lerpIn, float lerpOut, float time) => VoicePitch.Set(voicePitchMulti, time);
+
+    /// <summary>
+    /// The overrides run out in real time; the game's clock follows the time-scale override. The
+    /// streamer runs while he has energy and walks until it is full again; energy the mod sets
+    /// shows as one line.
+    /// </summary>
+    private void Update()
+    {
+        float real = Time.unscaledDeltaTime;
+        Speed.Tick(real); Look.Tick(real); Animation.Tick(real); TimeScale.Tick(real); VoicePitch.Tick(real);
+        MoveSpeed = WalkSpeed * Speed.Factor;
+        if (TimeScale.Factor != scaleSet) Time.timeScale = scaleSet = TimeScale.Factor;
+        if (EnergyCurrent != energySeen) GameWorld.Say($"enerji {EnergyCurrent:0}/{EnergyStart:0}", true);
+        float dt = Time.deltaTime;
+        if (running && (EnergyCurrent = Mathf.Max(0f, EnergyCurrent - 4f * dt)) <= 0f) running = false;
+        else if (!running && (EnergyCurrent = Mathf.Min(EnergyStart, EnergyCurrent + 8f * dt)) >= EnergyStart) running = true;
+        energySeen = EnergyCurrent;
+    }
+
+    private void OnDestroy()
+    {
+        if (scaleSet != 1f) Time.timeScale = 1f;
+    }
+
+    /// <summary>
+    /// One override: a factor held for the time given, then back to 1. A factor of 1 ends it. A
+    /// call that only renews it (the same factor, about the same time left) prints nothing.
+    /// </summary>
+    internal sealed class Override
+    {
+        readonly string what;
+        readonly System.Func<float, string> value;
+        float left;
+        internal float Factor { get; private set; } = 1f;
+        internal bool On => left > 0f;
+
+        internal Override(string what, System.Func<float, string> value = null)
+        {
+            this.what = what;
+            this.value = value;
+        }
+
+        string Shown(float f) => value == null ? $"x{f:0.00}" : $"{value(f)} (x{f:0.00})";
+
+        internal void Set(float factor, float time)
+        {
+            if (factor == 1f || time <= 0f)
+            {
+                if (On) End();
+                return;
+            }
+            bool news = !On || Mathf.Abs(factor - Factor) > 0.001f || Mathf.Abs(time - left) > 0.25f;
+            Factor = factor;
+            left = time;
+            if (news) GameWorld.Say($"{what} {Shown(factor)}, {time:0.#} sn");
+        }
+
+        internal void Tick(float dt)
+        {
+            if (On && (left -= dt) <= 0f) End();
+        }
+
+        void End()
+        {
+            left = 0f;
+            Factor = 1f;
+            GameWorld.Say($"{what} normale döndü: {Shown(1f)}");
+        }
+    }
 }
 
 public partial class PlayerVoiceChat : MonoBehaviour
 {
     public static PlayerVoiceChat instance;
-    public void OverrideMute(float time) => GameWorld.Say($"mikrofon {time:0.00} sn susturuldu");
+    float muteLeft;
+    internal bool Muted => muteLeft > 0f;
+
+    /// <summary>The microphone is silent for this time; a new call replaces the old time.</summary>
+    public void OverrideMute(float time)
+    {
+        muteLeft = time;
+        GameWorld.Say($"mikrofon {time:0.##} sn susturuldu");
+    }
+
+    private void Update()
+    {
+        if (muteLeft > 0f && (muteLeft -= Time.unscaledDeltaTime) <= 0f) GameWorld.Say("mikrofon açıldı");
+    }
 }
 
-public class FlashlightController : MonoBehaviour
+public partial class FlashlightController : MonoBehaviour
 {
     public static FlashlightController Instance;
     public Light spotlight;
     public Behaviour halo;
+    string seen;
+
+    /// <summary>Whatever changed its beam or halo this frame shows as one line.</summary>
+    private void LateUpdate()
+    {
+        float beam = spotlight != null ? spotlight.intensity : 0f;
+        bool glow = halo != null && halo.enabled;
+        string now = $"ışık {beam:0.00}, hale {(glow ? "açık" : "kapalı")}";
+        if (seen != null && now != seen) GameWorld.Say($"el feneri {(beam > 0f ? "açık" : "kapalı")}: {now}");
+        seen = now;
+    }
 }

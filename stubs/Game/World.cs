@@ -23,7 +23,7 @@ public static partial class SemiFunc
     public static void StatSetRunCurrency(int value) { GameWorld.Currency = value; GameWorld.Say($"para {value}"); }
     public static void ShopUpdateCost() => GameWorld.Say("mağaza fiyatları güncellendi");
 
-    public static void CameraShake(float strength, float time) => GameWorld.Say($"kamera sarsıntısı {strength:0.0}", true);
+    public static void CameraShake(float strength, float time) => CameraShaker.Shake(strength, time);
     public static void CameraShakeImpact(float strength, float time) => GameWorld.Say($"kamera darbe sarsıntısı {strength:0.0}");
 }
 
@@ -46,27 +46,6 @@ public class LevelPoint : MonoBehaviour
     private bool Truck;
     private bool inStartRoom;
     internal void Set(bool truck, bool startRoom) { Truck = truck; inStartRoom = startRoom; }
-}
-
-public class LightManager : MonoBehaviour
-{
-    public static LightManager instance;
-    private List<PropLight> propLights = new List<PropLight>();
-    internal List<PropLight> Lights => propLights;
-}
-
-public class PropLight : MonoBehaviour
-{
-    private Light lightComponent;
-    internal void Set(Light light) => lightComponent = light;
-}
-
-public partial class EnvironmentDirector : MonoBehaviour
-{
-    public static EnvironmentDirector Instance;
-    public void OverrideAmbientColor(Color color, float time) => GameWorld.Say($"ortam ışığı {color}", true);
-    public void OverrideFogColor(Color color, float time) => GameWorld.Say($"sis rengi {color}", true);
-    public void OverrideFogDistance(Vector2 distance, float time) => GameWorld.Say($"sis {distance.y:0.0} m", true);
 }
 
 public class CameraGlitch : MonoBehaviour
