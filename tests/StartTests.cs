@@ -120,9 +120,9 @@ namespace BradeVan.Tests
             var port = ModHost.Instance.Port;
             using var c = new Child(port, "");
             c.WaitFor($"[Error  :Peltelix R.E.P.O.] Komut portu açılamadı ({port})");
-            c.WaitFor($"[ekran] Port {port} açılamadı; başka program kullanıyor olabilir");
+            c.WaitFor($"Peltelix | Port {port} açılamadı; başka program kullanıyor olabilir");
             c.Send("tuş F8");
-            c.WaitFor("[ekran] İzleyici komutları KAPALI");
+            c.WaitFor("(uyarı) Peltelix | İzleyici komutları KAPALI");
             Assert.Contains("Komut portu açılamadı", File.ReadAllText(Path.Combine(c.Root, "LogOutput.log")));
             Assert.False(File.Exists(c.Running));
             Assert.Equal(0, c.Quit());
