@@ -16,7 +16,9 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int id = System.Threading.Interlocked.Increment(ref nextId);
+        int id = System.Threading.Interlocked.Increment(ref nextId);
+        // A copy made by Instantiate is a new object with its own instance id, as in the engine.
+        internal void Renumber() => id = System.Threading.Interlocked.Increment(ref nextId);
         internal bool destroyed;
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
@@ -196,7 +198,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject != null ? gameObject.name : ""; set { if (gameObject != null) gameObject.name = value; } }
 
-        internal virtual void ResetIdentity() { destroyed = false; }
+        internal virtual void ResetIdentity() { destroyed = false; Renumber(); }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
