@@ -18,6 +18,8 @@ public class ValuableDirector : MonoBehaviour
     public List<ValuableObject> valuableList = new List<ValuableObject>();
     private List<PrefabRef> tinyValuables = new List<PrefabRef>();
     private List<PrefabRef> smallValuables = new List<PrefabRef>();
+
+    internal void Stock(List<PrefabRef> tiny, List<PrefabRef> small) { tinyValuables = tiny; smallValuables = small; }
 }
 
 public class ValuableObject : MonoBehaviour
@@ -25,22 +27,63 @@ public class ValuableObject : MonoBehaviour
     private float dollarValueCurrent;
     private float dollarValueOriginal;
     private PhysGrabObjectImpactDetector impactDetector;
+    float shown;
 
     public void DollarValueSetRPC(float value)
     {
-        dollarValueCurrent = value;
+        dollarValueCurrent = shown = value;
         GameWorld.Say($"{name} değeri {value:0}");
     }
+
+    internal float Value => dollarValueCurrent;
+
+    internal void Setup(float value, PhysGrabObjectImpactDetector detector)
+    {
+        dollarValueCurrent = dollarValueOriginal = shown = value;
+        impactDetector = detector;
+    }
+
+    internal void Lose(float loss)
+    {
+        dollarValueCurrent = shown = Mathf.Max(0f, dollarValueCurrent - loss);
+        GameWorld.Say($"{name} kırıldı: -{loss:0}, değeri {dollarValueCurrent:0}");
+    }
+
+    // A valuable is on the director's list while it is in the level; one made during play says so.
+    void Awake()
+    {
+        var director = ValuableDirector.instance;
+        if (director != null && !director.valuableList.Contains(this)) director.valuableList.Add(this);
+        if (GameWorld.State == GameWorld.Stage.Level) GameWorld.Say($"değerli eşya {name} belirdi ({dollarValueCurrent:0} $): {transform.position}");
+    }
+
+    // A value written straight into the field is shown the frame after.
+    void Update()
+    {
+        if (dollarValueCurrent == shown) return;
+        shown = dollarValueCurrent;
+        GameWorld.Say($"{name} değeri {dollarValueCurrent:0}");
+    }
+
+    void OnDestroy() { if (ValuableDirector.instance != null) ValuableDirector.instance.valuableList.Remove(this); }
 }
 
 public class PhysGrabObjectImpactDetector : MonoBehaviour
 {
-    private void Break(float valueLost, Vector3 contactPoint, int breakLevel, bool loseValue) { }
+    private void Break(float valueLost, Vector3 contactPoint, int breakLevel, bool loseValue)
+    {
+        var valuable = GetComponent<ValuableObject>();
+        if (valuable != null && loseValue) valuable.Lose(valueLost);
+    }
 }
 
 public class PhysGrabObject : MonoBehaviour
 {
-    public void DestroyPhysGrabObject() => Destroy(gameObject);
+    public void DestroyPhysGrabObject()
+    {
+        GameWorld.Say($"{name} yok edildi: {transform.position}");
+        Destroy(gameObject);
+    }
 }
 
 public class PhysGrabCart : MonoBehaviour { }
@@ -56,12 +99,26 @@ public class ItemAttributes : MonoBehaviour
 {
     private itemType itemType;
     private string itemName;
+
+    internal void Setup(itemType type, string display) { itemType = type; itemName = display; }
+
+    // The item manager lists every item in the level; one made during play says so.
+    void Awake()
+    {
+        var items = ItemManager.instance;
+        if (items != null && !items.spawnedItems.Contains(this)) items.spawnedItems.Add(this);
+        if (GameWorld.State == GameWorld.Stage.Level) GameWorld.Say($"eşya {name} belirdi: {transform.position}");
+    }
+
+    void OnDestroy() { if (ItemManager.instance != null) ItemManager.instance.spawnedItems.Remove(this); }
 }
 
 public class ItemEquippable : MonoBehaviour
 {
     private bool isEquipped;
     private bool isEquipping;
+
+    internal void Equip() => isEquipped = true;
 }
 
 public class ItemManager : MonoBehaviour
