@@ -1062,6 +1062,9 @@ internal static class HostSpawn
         string what = horde ? "Sürü" : "Düşman";
         try
         {
+            // A frame first: a jump scare started right after its horde then holds the search, so
+            // the horde's first spawn cannot take the apparition as its own.
+            yield return null;
             foreach (Vector3 where in spots)
             {
                 // Wait while another spawn's new enemy is still being looked for, so the two are not mixed up
