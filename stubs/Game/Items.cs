@@ -52,8 +52,7 @@ public class ValuableObject : MonoBehaviour
     // A valuable is on the director's list while it is in the level; one made during play says so.
     void Awake()
     {
-        var director = ValuableDirector.instance;
-        if (director != null && !director.valuableList.Contains(this)) director.valuableList.Add(this);
+        if (ValuableDirector.instance != null) ValuableDirector.instance.valuableList.Add(this);
         if (GameWorld.State == GameWorld.Stage.Level) GameWorld.Say($"değerli eşya {name} belirdi ({dollarValueCurrent:0} $): {transform.position}");
     }
 
@@ -105,8 +104,7 @@ public class ItemAttributes : MonoBehaviour
     // The item manager lists every item in the level; one made during play says so.
     void Awake()
     {
-        var items = ItemManager.instance;
-        if (items != null && !items.spawnedItems.Contains(this)) items.spawnedItems.Add(this);
+        if (ItemManager.instance != null) ItemManager.instance.spawnedItems.Add(this);
         if (GameWorld.State == GameWorld.Stage.Level) GameWorld.Say($"eşya {name} belirdi: {transform.position}");
     }
 
