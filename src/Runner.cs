@@ -854,11 +854,11 @@ namespace BradeVan
                     amount = 0;
                 }
 
-                // Host-scoped commands go through StandIn with the guest as reply target and its
-                // request id. All other commands run here for the sender.
+                // Host-scoped commands run here with the guest as actor. A dead guest's Local gift
+                // goes through StandIn to a living player, with the guest as reply target and id.
                 kodu = def.Scope == Scope.Host
-                    ? EffectsHost.StandIn(def, amount, null, e.Sender, Command.CleanName(data.Viewer), e.Sender, data.RequestId, 1)
-                    : Effects.Run(def, amount, e.Sender);
+                    ? Effects.Run(def, amount, e.Sender)
+                    : EffectsHost.StandIn(def, amount, null, e.Sender, Command.CleanName(data.Viewer), e.Sender, data.RequestId, 1);
                 marker = EffectsHost.Note;
                 // GONDERILDI means the job went to another player. The guest's reply is sent later
                 // from Finish, once that player answers or the tries run out.
