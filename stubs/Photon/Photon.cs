@@ -109,7 +109,8 @@ namespace Photon.Pun
 
         public static Room CurrentRoom { get; private set; }
         public static Player LocalPlayer { get; private set; }
-        public static string NickName { get; set; } = "Yayinci";
+        /// <summary>The player's name; BRADEVAN_AD names it, so two games in one room tell apart.</summary>
+        public static string NickName { get; set; } = Environment.GetEnvironmentVariable("BRADEVAN_AD") ?? "Yayinci";
         public static bool InRoom => CurrentRoom != null;
         public static bool IsMasterClient => InRoom && CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
         public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
@@ -130,6 +131,7 @@ namespace Photon.Pun
         /// <summary>Enters a room as the given actor; the transport carries it to the others.</summary>
         public static void Join(Room room, int actor, ITransport transport)
         {
+            if (Transport != transport) (Transport as IDisposable)?.Dispose();
             CurrentRoom = room;
             LocalPlayer = room.GetPlayer(actor) ?? new Player(actor, NickName);
             LocalPlayer.NickName = NickName;
@@ -137,7 +139,7 @@ namespace Photon.Pun
             Transport = transport;
         }
 
-        public static void Leave() { CurrentRoom = null; LocalPlayer = null; Transport = null; offline = false; }
+        public static void Leave() { (Transport as IDisposable)?.Dispose(); CurrentRoom = null; LocalPlayer = null; Transport = null; offline = false; }
 
         public static void AddCallbackTarget(object target) { if (!callbacks.Contains(target)) callbacks.Add(target); }
         public static void RemoveCallbackTarget(object target) => callbacks.Remove(target);
@@ -178,19 +180,19 @@ namespace Photon.Pun
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation)
         {
             if (!Prefabs.TryGetValue(prefabName, out var prefab)) { Debug.LogWarning("[ag] bilinmeyen prefab: " + prefabName); return null; }
-            var view = prefab.GetComponent<PhotonView>();
-            int id = view != null ? PhotonView.NextId() : 0;
+            int views = prefab.GetComponentsInChildren<PhotonView>(true).Length;
+            int id = views > 0 ? PhotonView.NextId(views) : 0;
             var obj = Spawn(prefab, position, rotation, id);
             Transport?.SendInstantiate(prefabName, position, rotation, id);
             return obj;
         }
 
-        /// <summary>Makes a network object here with the view id its maker gave it.</summary>
+        /// <summary>Makes a network object here with the view id its maker gave it (its views take ids from there on).</summary>
         public static GameObject Spawn(GameObject prefab, Vector3 position, Quaternion rotation, int viewId)
         {
             var obj = UnityEngine.Object.Instantiate(prefab, position, rotation);
-            var view = obj.GetComponent<PhotonView>();
-            if (view != null) { view.ViewID = viewId; view.OwnerActorNr = 0; }
+            var views = obj.GetComponentsInChildren<PhotonView>(true);
+            for (int i = 0; i < views.Length; i++) { views[i].ViewID = viewId + i; views[i].OwnerActorNr = 0; }
             return obj;
         }
 
@@ -208,7 +210,7 @@ namespace Photon.Pun
         static int nextId = 1000;
         int id;
 
-        internal static int NextId() => ++nextId + (PhotonNetwork.InRoom ? PhotonNetwork.LocalPlayer.ActorNumber * 100000 : 0);
+        internal static int NextId(int count = 1) => (nextId += count) - count + 1 + (PhotonNetwork.InRoom ? PhotonNetwork.LocalPlayer.ActorNumber * 100000 : 0);
 
         public int ViewID
         {
