@@ -36,6 +36,7 @@ public partial class PlayerAvatar : MonoBehaviour
     /// <summary>Back where his head lies, with a quarter of his maximum health.</summary>
     public void Revive(bool revivedByTruck)
     {
+        if (RoomRevive(revivedByTruck)) return; // another player's avatar: his own game revives him
         if (!deadSet) return;
         deadSet = false;
         isDisabled = false;
@@ -50,6 +51,7 @@ public partial class PlayerAvatar : MonoBehaviour
 
     public void Spawn(Vector3 position, Quaternion rotation, bool first)
     {
+        if (RoomSpawn(position, rotation, first)) return; // another player's avatar: every game moves him
         transform.SetPositionAndRotation(position, rotation);
         GameWorld.Say($"{name} taşındı: {position}");
     }
@@ -107,10 +109,13 @@ public partial class PlayerHealth : MonoBehaviour
         GameWorld.Say($"{playerAvatar.name} iyileşti: +{healAmount}, can {health}/{maxHealth}");
     }
 
-    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1, bool hurtByHead = false) =>
+    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1, bool hurtByHead = false)
+    {
+        if (RoomHurtOther(damage, hurtPosition, savingGrace, enemyIndex, hurtByHead)) return; // by RPC to his own game
         Hurt(damage, savingGrace, enemyIndex, hurtByHead);
+    }
 
-    public void HealOther(int healAmount, bool effect) => Heal(healAmount, effect);
+    public void HealOther(int healAmount, bool effect) { if (!RoomHealOther(healAmount, effect)) Heal(healAmount, effect); }
 
     public void InvincibleSet(float time)
     {
@@ -135,17 +140,19 @@ public partial class PlayerTumble : MonoBehaviour
 
     public void TumbleSet(bool isTumbling, bool playerInput, bool keepHold = false)
     {
+        if (RoomTumble(nameof(TumbleSetRPC), isTumbling, playerInput, keepHold)) return; // by RPC to his own game
         if (this.isTumbling == isTumbling) return;
         this.isTumbling = isTumbling;
         GameWorld.Say($"{playerAvatar.name} {(isTumbling ? "yere düştü" : "ayağa kalktı")}");
     }
 
     public void TumbleRequest(bool isTumbling, bool playerInput) => TumbleSet(isTumbling, playerInput);
-    public void TumbleForce(Vector3 force) => GameWorld.Say($"{playerAvatar.name} yuvarlandı: {force}");
+    public void TumbleForce(Vector3 force) { if (!RoomTumble(nameof(TumbleForceRPC), force.x, force.y, force.z)) GameWorld.Say($"{playerAvatar.name} yuvarlandı: {force}"); }
 
     /// <summary>He cannot get up before this time is over.</summary>
     public void TumbleOverrideTime(float time)
     {
+        if (RoomTumble(nameof(TumbleOverrideTimeRPC), time)) return; // by RPC to his own game
         if (time <= 0f && overrideTime <= 0f) return;
         overrideTime = Mathf.Max(0f, time);
         GameWorld.Say(time > 0f ? $"{playerAvatar.name} {time:0.#} sn yerde kalacak" : $"{playerAvatar.name} yerde kalma süresi kalktı");
@@ -154,6 +161,7 @@ public partial class PlayerTumble : MonoBehaviour
     /// <summary>The host keeps him down for this time.</summary>
     private void OverrideTumbleHold(float time)
     {
+        if (RoomTumble(nameof(OverrideTumbleHoldRPC), time)) return; // by RPC to his own game
         if (time <= 0f && holdTime <= 0f) return;
         holdTime = Mathf.Max(0f, time);
         GameWorld.Say(time > 0f ? $"{playerAvatar.name} {time:0.#} sn yerde tutuluyor" : $"{playerAvatar.name} yerde tutulmuyor");
