@@ -198,7 +198,7 @@ namespace Photon.Pun
 
         public static void Destroy(GameObject target)
         {
-            var view = target != null ? target.GetComponent<PhotonView>() : null;
+            var view = target != null ? target.GetComponentsInChildren<PhotonView>(true).FirstOrDefault(v => v.ViewID > 0) : null;
             if (view != null) Transport?.SendDestroy(view.ViewID);
             UnityEngine.Object.Destroy(target);
         }
@@ -229,7 +229,7 @@ namespace Photon.Pun
         {
             bool here = target == RpcTarget.All || target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient;
             if (here) Invoke(methodName, parameters);
-            PhotonNetwork.Transport?.SendRpc(ViewID, methodName, target, parameters);
+            if (ViewID > 0) PhotonNetwork.Transport?.SendRpc(ViewID, methodName, target, parameters);
         }
 
         /// <summary>Runs an RPC on this view's object, on the component that has the method.</summary>

@@ -279,8 +279,11 @@ namespace Photon.Pun
                 {
                     var name = (string)f[0];
                     if (PhotonNetwork.Prefabs.TryGetValue(name, out var prefab))
-                        PhotonNetwork.Spawn(prefab, new Vector3((float)f[1], (float)f[2], (float)f[3]),
+                    {
+                        var made = PhotonNetwork.Spawn(prefab, new Vector3((float)f[1], (float)f[2], (float)f[3]),
                             new Quaternion((float)f[4], (float)f[5], (float)f[6], (float)f[7]), (int)f[8]);
+                        Say($"ağ nesnesi geldi: {made.name} (görünüm {f[8]}) {made.transform.position}");
+                    }
                     else Say("bilinmeyen prefab: " + name);
                     if (Hosting) foreach (var g in guests.Values) if (g != from) Write(g, RoomWire.Make, f);
                     break;
@@ -288,7 +291,11 @@ namespace Photon.Pun
                 case RoomWire.Unmake when room != null:
                 {
                     var view = PhotonView.Find((int)f[0]);
-                    if (view != null) UnityEngine.Object.Destroy(view.gameObject);
+                    if (view != null)
+                    {
+                        Say($"ağ nesnesi silindi: {view.transform.root.name} (görünüm {f[0]})");
+                        UnityEngine.Object.Destroy(view.transform.root.gameObject);
+                    }
                     if (Hosting) foreach (var g in guests.Values) if (g != from) Write(g, RoomWire.Unmake, f);
                     break;
                 }
