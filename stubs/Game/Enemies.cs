@@ -137,7 +137,7 @@ public partial class Enemy : MonoBehaviour
         if (Vision == null || Vision.DisabledFor > 0f) return;
         foreach (var p in SemiFunc.PlayerGetList())
         {
-            if (p.Dead) continue;
+            if (p.Dead || ChaseTarget != null && p != ChaseTarget) continue; // a chase keeps its player while he is seen
             float d = Vector3.Distance(p.transform.position, transform.position);
             if (d <= Sight) Vision.VisionTrigger(p.photonView.ViewID, p, false, d <= Reach);
         }
@@ -164,7 +164,7 @@ public partial class Enemy : MonoBehaviour
         hitIn -= dt;
         if (hitIn > 0f) return;
         hitIn = 1f;
-        ChaseTarget.playerHealth.Hurt(Damage, false, Index, false);
+        ChaseTarget.playerHealth.HurtOther(Damage, transform.position, false, Index, false); // another's avatar: by RPC to his game
     }
 }
 

@@ -102,6 +102,7 @@ internal static partial class GameWorld
         {
             var go = GameObject.Asset("Enemy - " + kind);
             go.AddComponent<EnemyParent>();
+            go.AddComponent<PhotonView>(); // the parent's own view, so a room destroys it everywhere
             var body = GameObject.Asset("Enemy");
             body.transform.SetParent(go.transform, false);
             var enemy = body.AddComponent<Enemy>();
