@@ -235,6 +235,7 @@ namespace Photon.Pun
                 }
                 case RoomWire.Welcome when !Hosting:
                 {
+                    if (PhotonNetwork.InRoom) { Dispose(); break; } // the game went into another room meanwhile
                     var joined = new Room { Name = (string)f[2], MasterClientId = (int)f[1] };
                     var actors = (int[])f[3]; var nicks = (string[])f[4]; var props = (object[])f[5];
                     for (int i = 0; i < actors.Length; i++)
