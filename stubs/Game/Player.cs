@@ -72,7 +72,7 @@ public partial class PlayerAvatar : MonoBehaviour
 
 public class PlayerDeathHead : MonoBehaviour
 {
-    public PlayerAvatar playerAvatar;
+    internal PlayerAvatar playerAvatar;
 }
 
 public partial class PlayerHealth : MonoBehaviour
@@ -80,7 +80,7 @@ public partial class PlayerHealth : MonoBehaviour
     private int health = 100;
     private int maxHealth = 100;
     private float invincibleTimer;
-    public PlayerAvatar playerAvatar;
+    internal PlayerAvatar playerAvatar;
 
     internal int Health => health;
     internal int MaxHealth => maxHealth;
@@ -134,7 +134,7 @@ public partial class PlayerHealth : MonoBehaviour
 
 public partial class PlayerTumble : MonoBehaviour
 {
-    public PlayerAvatar playerAvatar;
+    internal PlayerAvatar playerAvatar;
     internal bool isTumbling;
     internal float overrideTime, holdTime;
 

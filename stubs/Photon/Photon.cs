@@ -22,7 +22,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
+        internal bool Reliability;
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
     }
 
@@ -89,7 +89,7 @@ namespace Photon.Pun
     public enum RpcTarget { All, Others, MasterClient }
 
     /// <summary>What carries the room between instances (the multiplayer stand-in sets one).</summary>
-    public interface ITransport
+    internal interface ITransport
     {
         void SendEvent(byte code, object content, RaiseEventOptions options);
         void SendProperties(Player player, Hashtable properties);
@@ -110,14 +110,14 @@ namespace Photon.Pun
         public static Room CurrentRoom { get; private set; }
         public static Player LocalPlayer { get; private set; }
         /// <summary>The player's name; BRADEVAN_AD names it, so two games in one room tell apart.</summary>
-        public static string NickName { get; set; } = Environment.GetEnvironmentVariable("BRADEVAN_AD") ?? "Yayinci";
+        internal static string NickName { get; set; } = Environment.GetEnvironmentVariable("BRADEVAN_AD") ?? "Yayinci";
         public static bool InRoom => CurrentRoom != null;
         public static bool IsMasterClient => InRoom && CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
         public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
         public static Player[] PlayerList => CurrentRoom == null ? new Player[0] : CurrentRoom.players.Values.ToArray();
 
         /// <summary>Offline mode: a room of one, this player actor 1 and master client.</summary>
-        public static bool OfflineMode
+        internal static bool OfflineMode
         {
             get => offline;
             set
@@ -129,7 +129,7 @@ namespace Photon.Pun
         }
 
         /// <summary>Enters a room as the given actor; the transport carries it to the others.</summary>
-        public static void Join(Room room, int actor, ITransport transport)
+        internal static void Join(Room room, int actor, ITransport transport)
         {
             if (Transport != transport) (Transport as IDisposable)?.Dispose();
             CurrentRoom = room;
@@ -139,7 +139,7 @@ namespace Photon.Pun
             Transport = transport;
         }
 
-        public static void Leave() { (Transport as IDisposable)?.Dispose(); CurrentRoom = null; LocalPlayer = null; Transport = null; offline = false; }
+        internal static void Leave() { (Transport as IDisposable)?.Dispose(); CurrentRoom = null; LocalPlayer = null; Transport = null; offline = false; }
 
         public static void AddCallbackTarget(object target) { if (!callbacks.Contains(target)) callbacks.Add(target); }
         public static void RemoveCallbackTarget(object target) => callbacks.Remove(target);
@@ -156,7 +156,7 @@ namespace Photon.Pun
         }
 
         /// <summary>An event that reached this instance; handed to the callbacks on the next frame.</summary>
-        public static void Receive(byte code, int sender, object content)
+        internal static void Receive(byte code, int sender, object content)
         {
             lock (inbox) inbox.Enqueue(new EventData { Code = code, Sender = sender, CustomData = content });
         }
@@ -175,7 +175,7 @@ namespace Photon.Pun
         }
 
         /// <summary>Registered network prefabs by resource path (the game stand-in fills it).</summary>
-        public static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
+        internal static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
 
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation)
         {
@@ -188,7 +188,7 @@ namespace Photon.Pun
         }
 
         /// <summary>Makes a network object here with the view id its maker gave it (its views take ids from there on).</summary>
-        public static GameObject Spawn(GameObject prefab, Vector3 position, Quaternion rotation, int viewId)
+        internal static GameObject Spawn(GameObject prefab, Vector3 position, Quaternion rotation, int viewId)
         {
             var obj = UnityEngine.Object.Instantiate(prefab, position, rotation);
             var views = obj.GetComponentsInChildren<PhotonView>(true);
@@ -233,7 +233,7 @@ namespace Photon.Pun
         }
 
         /// <summary>Runs an RPC on this view's object, on the component that has the method.</summary>
-        public void Invoke(string methodName, object[] parameters)
+        internal void Invoke(string methodName, object[] parameters)
         {
             foreach (var c in gameObject.GetComponents())
             {

@@ -109,7 +109,7 @@ namespace UnityEngine
         public static float unscaledTime => (float)clock;
         public static double unscaledTimeAsDouble => clock;
         public static float unscaledDeltaTime => delta;
-        public static float deltaTime => delta * timeScale;
+        internal static float deltaTime => delta * timeScale;
         public static float timeScale { get; set; } = 1f;
     }
 
@@ -117,7 +117,7 @@ namespace UnityEngine
     {
         public static event Action quitting;
         internal static void RaiseQuitting() => quitting?.Invoke();
-        public static void Quit() => EngineLoop.Quit();
+        internal static void Quit() => EngineLoop.Quit();
     }
 
     public static class Screen

@@ -89,11 +89,11 @@ namespace UnityEngine
         }
 
         /// <summary>An object kept outside the scene, as a prefab is: never found, never updated.</summary>
-        public static GameObject Asset(string name) => new GameObject(name, true);
+        internal static GameObject Asset(string name) => new GameObject(name, true);
 
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
-        public bool activeSelf => active;
+        internal bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && !asset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {
@@ -234,7 +234,7 @@ namespace UnityEngine
                 if (gameObject != null && gameObject.activeInHierarchy) Send(value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => isEnabled && gameObject != null && gameObject.activeInHierarchy;
+        internal bool isActiveAndEnabled => isEnabled && gameObject != null && gameObject.activeInHierarchy;
 
         internal override void ResetIdentity()
         {
@@ -279,7 +279,6 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine == null) return; routine.Stop(); coroutines.Remove(routine); }
-        public void StopAllCoroutines() => StopAll();
     }
 
     public class YieldInstruction { }
@@ -362,8 +361,8 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
+        internal int childCount => children.Count;
+        internal Transform GetChild(int i) => children[i];
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -378,7 +377,7 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => scale; set => scale = value; }
-        public Vector3 lossyScale => parentTransform == null ? scale : Vector3.Scale(parentTransform.lossyScale, scale);
+        internal Vector3 lossyScale => parentTransform == null ? scale : Vector3.Scale(parentTransform.lossyScale, scale);
 
         public Vector3 position
         {
@@ -434,6 +433,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogException(Exception e) => Console.WriteLine("[motor] hata: " + e);
+        internal static void LogException(Exception e) => Console.WriteLine("[motor] hata: " + e);
     }
 }

@@ -11,13 +11,10 @@ namespace UnityEngine
 {
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum LightType { Spot, Directional, Point }
 
     public class Light : Behaviour
     {
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public LightType type { get; set; } = LightType.Point;
     }
 
     public class Camera : Behaviour
@@ -107,7 +104,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        internal Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public class BoxCollider : Collider
