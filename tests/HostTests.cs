@@ -173,7 +173,7 @@ namespace BradeVan.Tests
             host.Level();
             host.Gift("esya_sil:3");
             var near = ItemManager.instance.spawnedItems.Where(i => Vector3.Distance(i.transform.position, Start) <= 8f).Select(i => i.name);
-            Assert.Equal(new[] { "Item Cart Medium(Clone)", "Item Orb Zero Gravity(Clone)" }, near.OrderBy(n => n));
+            Assert.Equal(new[] { "Esya Araba(Clone)", "Esya Kure(Clone)" }, near.OrderBy(n => n));
             int mark = host.Mark();
             host.Gift("esya_sil:3");
             Assert.Contains("esya_sil çalışmadı: YOK", host.Said(mark));

@@ -92,7 +92,7 @@ public class Item : ScriptableObject
     public PrefabRef prefab;
 }
 
-public enum itemType { drone, orb, cart, item_upgrade, power_crystal, grenade, melee, healthPack, mine, pocket_cart, tool }
+public enum itemType { cart, pocket_cart, vehicle, item_upgrade, player_upgrade, tool, weapon, healing }
 
 public class ItemAttributes : MonoBehaviour
 {

@@ -53,16 +53,16 @@ internal static partial class GameWorld
 
         internal LevelPrefabs()
         {
-            Tiny.Add(Valuable("01 Tiny", "Valuable Diamond", 500f));
-            Tiny.Add(Valuable("01 Tiny", "Valuable Ring", 300f));
-            Small.Add(Valuable("02 Small", "Valuable Small Vase", 1200f));
-            Small.Add(Valuable("02 Small", "Valuable Goblet", 900f));
-            Items.Add(ItemOf("Item Grenade Explosive", itemType.grenade, "Grenade"));
-            Items.Add(ItemOf("Item Health Pack Small", itemType.healthPack, "Small Health Pack"));
-            Items.Add(ItemOf("Item Drone Battery", itemType.drone, "Recharge Drone"));
-            Items.Add(ItemOf("Item Melee Sledge Hammer", itemType.melee, "Sledge Hammer"));
-            Items.Add(ItemOf("Item Orb Zero Gravity", itemType.orb, "Zero Gravity Orb"));
-            Items.Add(ItemOf("Item Cart Medium", itemType.cart, "C.A.R.T.", cart: true));
+            Tiny.Add(Valuable("Minik", "Degerli Elmas", 500f));
+            Tiny.Add(Valuable("Minik", "Degerli Yuzuk", 300f));
+            Small.Add(Valuable("Kucuk", "Degerli Vazo", 1200f));
+            Small.Add(Valuable("Kucuk", "Degerli Kadeh", 900f));
+            Items.Add(ItemOf("Esya Bomba", itemType.weapon, "Bomba"));
+            Items.Add(ItemOf("Esya Saglik Paketi", itemType.healing, "Sağlık Paketi"));
+            Items.Add(ItemOf("Esya Pil", itemType.tool, "Pil"));
+            Items.Add(ItemOf("Esya Balyoz", itemType.weapon, "Balyoz"));
+            Items.Add(ItemOf("Esya Kure", itemType.tool, "Küre"));
+            Items.Add(ItemOf("Esya Araba", itemType.cart, "Araba", cart: true));
             Runner = Enemy<EnemyRunner>("Runner");
             Tick = Enemy<EnemyTick>("Tick");
             Robe = Enemy<EnemyRobe>("Robe");
