@@ -51,11 +51,7 @@ public partial class PlayerAvatar
         }
         if (dead == deadSet) return;
         deadSet = isDisabled = dead;
-        if (playerDeathHead == null)
-        {
-            playerDeathHead = new GameObject("PlayerDeathHead").AddComponent<PlayerDeathHead>();
-            playerDeathHead.playerAvatar = this;
-        }
+        MakeHead();
         playerDeathHead.gameObject.SetActive(dead);
         playerDeathHead.transform.position = at;
         GameWorld.Say($"{name} (uzak) {(dead ? "öldü" : "dirildi")}");

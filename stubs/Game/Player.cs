@@ -23,11 +23,7 @@ public partial class PlayerAvatar : MonoBehaviour
         if (deadSet) return;
         deadSet = true;
         isDisabled = true;
-        if (playerDeathHead == null)
-        {
-            playerDeathHead = new GameObject("PlayerDeathHead").AddComponent<PlayerDeathHead>();
-            playerDeathHead.playerAvatar = this;
-        }
+        MakeHead();
         playerDeathHead.gameObject.SetActive(true);
         playerDeathHead.transform.position = transform.position;
         GameWorld.Say($"{name} öldü (düşman {enemyIndex}), başı {transform.position} noktasında kaldı");
@@ -54,6 +50,14 @@ public partial class PlayerAvatar : MonoBehaviour
         if (RoomSpawn(position, rotation, first)) return; // another player's avatar: every game moves him
         transform.SetPositionAndRotation(position, rotation);
         GameWorld.Say($"{name} taşındı: {position}");
+    }
+
+    // The head he leaves where he dies, made the first time it is needed.
+    private void MakeHead()
+    {
+        if (playerDeathHead != null) return;
+        playerDeathHead = new GameObject("PlayerDeathHead").AddComponent<PlayerDeathHead>();
+        playerDeathHead.playerAvatar = this;
     }
 
     public void ForceImpulse(Vector3 force) => GameWorld.Say($"{name} itildi: {force}");

@@ -248,21 +248,26 @@ namespace UnityEngine
         // Messages are found by name, private or public, as the engine does.
         internal void Send(string message)
         {
-            for (var t = GetType(); t != null && t != typeof(Behaviour); t = t.BaseType)
-            {
-                var m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m == null) continue;
-                try { m.Invoke(this, null); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-                return;
-            }
+            var m = Find(message);
+            if (m == null) return;
+            try { m.Invoke(this, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
-        internal bool Has(string message)
+        internal bool Has(string message) => Find(message) != null;
+
+        // The message method, looked up once for each type and name: every frame asks again.
+        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        MethodInfo Find(string message)
         {
-            for (var t = GetType(); t != null && t != typeof(Behaviour); t = t.BaseType)
-                if (t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null) != null) return true;
-            return false;
+            var key = (GetType(), message);
+            lock (messages)
+            {
+                if (messages.TryGetValue(key, out var found)) return found;
+                for (var t = GetType(); t != null && t != typeof(Behaviour) && found == null; t = t.BaseType)
+                    found = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                return messages[key] = found;
+            }
         }
 
         internal void StopAll() { foreach (var c in coroutines.ToList()) c.Stop(); coroutines.Clear(); }
@@ -431,8 +436,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
+        internal static void LogWarning(object message) => Console.WriteLine(message);
         internal static void LogException(Exception e) => Console.WriteLine("[motor] hata: " + e);
     }
 }
