@@ -292,8 +292,9 @@ internal static class HostJail
     // Alone the bars are put up here directly; with others every screen is told by an event.
     private static void SendBars(Cell cell, bool up)
     {
-        // Width 0 means Layout could not measure a cell, so no bars are put up.
-        if (cell.Width <= 0f || cell.Who == null) return;
+        // Width 0 means Layout could not measure a cell, so no bars are put up. Bars are still
+        // taken down after the prisoner has left.
+        if (cell.Width <= 0f || (up && cell.Who == null)) return;
         int target = EffectsHost.ActorOf(cell.Who);
         try
         {

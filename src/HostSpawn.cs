@@ -157,12 +157,14 @@ internal static class HostSpawn
     {
         const int perFrame = 5;
         Plugin.Log.LogInfo($"Oluşturma: {left} tane daha, karede {perFrame}");
+        itemsPending += left;
         while (left > 0)
         {
             yield return null;
             if (!Effects.LevelReady())
             {
                 Plugin.Log.LogInfo($"Oluşturma: seviye bitti, {left} kaldı");
+                itemsPending -= left;
                 yield break;
             }
 
@@ -170,7 +172,7 @@ internal static class HostSpawn
             {
                 var near = Near(actor, 1.2f);
                 // The victim is gone, and the rest of the batch is dropped.
-                if (near == null) yield break;
+                if (near == null) { itemsPending -= left; yield break; }
                 try
                 {
                     Spawn(pick(), near.Value + Random.insideUnitSphere * 0.4f);
@@ -183,6 +185,7 @@ internal static class HostSpawn
                 // Counted even on failure, so a prefab that always throws cannot keep the loop
                 // running.
                 left--;
+                itemsPending--;
             }
         }
     }
@@ -205,9 +208,9 @@ internal static class HostSpawn
         made.RemoveAll(g => g == null);
         // A missing setting passes 0 to ClampItems.
         int cap = SceneCaps.ClampItems(Plugin.ItemMax != null ? Plugin.ItemMax.Value : 0);
-        int fits = SceneCaps.Fits(count, made.Count, cap);
+        int fits = SceneCaps.Fits(count, made.Count + itemsPending, cap);
         if (fits < count)
-            Plugin.Log.LogInfo($"Eşya sınırı ({cap}): sahnede {made.Count}, {fits}/{count} doğuyor");
+            Plugin.Log.LogInfo($"Eşya sınırı ({cap}): sahnede {made.Count} (+{itemsPending} yolda), {fits}/{count} doğuyor");
         return fits;
     }
 
@@ -714,6 +717,9 @@ internal static class HostSpawn
 
     /// <summary>Spawns that have been asked for but have not materialized yet — the cap counts these.</summary>
     private static int hordePending;
+
+    /// <summary>Items still to be spread over the next frames — the item cap counts these.</summary>
+    private static int itemsPending;
 
     /// <summary>Summons that have been asked for but have not materialized yet.</summary>
     private static int summonPending;

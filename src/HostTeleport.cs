@@ -84,7 +84,7 @@ namespace BradeVan
                 // Whatever the player holds is released, then there is a short pause before the
                 // move.
                 yield return new WaitForSecondsRealtime(0.15f);
-                if (who == null || !Effects.LevelReady() || !EffectsHost.Alive(who)) yield break;
+                if (who == null || !Effects.LevelReady() || !EffectsHost.Alive(who) || HostJail.IsJailed(who)) yield break;
                 var spot = Spot(who.transform.position);
                 if (spot == null)
                 {

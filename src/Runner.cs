@@ -1134,9 +1134,10 @@ namespace BradeVan
                 return;
             }
 
-            // The host runs ModlessScreen before the opt-out and gate checks below, so those
-            // checks do not affect it.
-            if (PhotonNetwork.IsMasterClient)
+            // The host runs ModlessScreen before the opt-out and gate checks below, so the opt-out
+            // does not affect it; an event the gate holds runs it once, when it is replayed.
+            if (PhotonNetwork.IsMasterClient &&
+                (gate.Open || (Plugin.ScreenFromOthers != null && !Plugin.ScreenFromOthers.Value)))
             {
                 EffectsHost.ModlessScreen(effect, amount);
             }

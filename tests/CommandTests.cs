@@ -40,7 +40,8 @@ public class CommandTests
     [InlineData("kalkan:5:20", 5, 0)]  // no second range
     [InlineData("para_ver:0", 5, 0)]  // the default
     [InlineData("para_ver", 5, 0)]
-    [InlineData("para_ver:250", 250, 0)]  // a positive amount passes unchanged
+    [InlineData("para_ver:250", 20, 0)]  // cut to MaxAmount
+    [InlineData("deger_artir:2", 5, 0)]  // raised to MinAmount
     [InlineData("jumpscare", 0, 0)]
     public void Parse_AmountAndSecond(string? path, int amount, int second)
     {

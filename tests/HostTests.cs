@@ -168,6 +168,19 @@ namespace BradeVan.Tests
         }
 
         [Fact]
+        public void Items_still_to_come_count_toward_the_cap()
+        {
+            host.Level();
+            using var cap = Setting("ItemMax", 8);
+            var items = typeof(Plugin).Assembly.GetType("BradeVan.HostSpawn").GetMethod("Items");
+            int before = ItemManager.instance.spawnedItems.Count;
+            items.Invoke(null, new object[] { 7, 1 });
+            items.Invoke(null, new object[] { 3, 1 });
+            host.Frames(0.2);
+            Assert.Equal(8, ItemManager.instance.spawnedItems.Count - before);
+        }
+
+        [Fact]
         public void Esya_sil_removes_near_items_but_keeps_the_equipped_one_and_the_cart()
         {
             host.Level();

@@ -80,7 +80,7 @@ namespace BradeVan.Tests
         {
             using var peer = Hosted();
             int mark = host.Mark();
-            peer.Raise(141, Request(7, "hapis", 2));
+            peer.Raise(141, Request(7, "hapis", 5));
             Assert.True(Wire.TryReadReply(peer.Event(142), out var id, out var done, out _) && id == 7 && done);
             var carried = peer.Next(RoomWire.Rpc, f => (string)f[2] == "SpawnRPC" && (int)f[1] == 2001);
             Assert.True((float)((object[])carried[4])[2] < -10f, "hücre kamyonda");
@@ -89,8 +89,32 @@ namespace BradeVan.Tests
             Assert.True(Wire.TryReadJailList(peer.Event(150), out var actors, out var names, out _) && actors.Contains(2) && names.Contains("Konuk"));
             host.Frames(0.5);
             Assert.Contains("Konuk: 0:0", host.Said(mark));
-            Assert.True(Wire.TryReadJail(peer.Event(145, c => Wire.TryReadJail(c, out var s, out _) && s == 0, 4), out _, out _));
+            Assert.True(Wire.TryReadJail(peer.Event(145, c => Wire.TryReadJail(c, out var s, out _) && s == 0, 6), out _, out _));
             peer.Next(RoomWire.Rpc, f => (string)f[2] == "SpawnRPC" && (float)((object[])f[4])[2] > 0f);
+        }
+
+        [Fact]
+        public void Jailed_guest_who_leaves_takes_the_bars_down()
+        {
+            var peer = Hosted();
+            peer.Raise(141, Request(8, "hapis", 5));
+            peer.Event(147);
+            host.Frames(0.1);
+            var up = typeof(Plugin).Assembly.GetType("BradeVan.JailBars").GetProperty("Up");
+            Assert.True((bool)up.GetValue(null));
+            peer.Dispose();
+            host.Frames(1);
+            Assert.False((bool)up.GetValue(null));
+        }
+
+        [Fact]
+        public void Oldur_spares_the_last_living_player()
+        {
+            using var peer = Hosted();
+            host.Gift("oldur");
+            int mark = host.Mark();
+            host.Gift("oldur");
+            Assert.Contains("oldur çalışmadı: YOK", host.Said(mark));
         }
 
         [Theory]

@@ -77,13 +77,22 @@ namespace BradeVan.Core
         /// </summary>
         public static Batch Merge(Batch waiting, Batch arriving)
         {
-            // Every arriving part is credited to the arriving batch's first viewer.
+            // Every arriving part is credited to the arriving batch's first viewer; its other
+            // viewers are listed after.
             string who = arriving.viewers.Count == 0 ? "İzleyici" : arriving.viewers[0];
             foreach (int part in arriving.Parts)
             {
                 // Replaying through Add applies the same count, sum and cap rules as commands sent
                 // one at a time.
                 waiting.Add(new Command { Def = arriving.Def, Amount = part, Viewer = who });
+            }
+
+            foreach (string viewer in arriving.viewers)
+            {
+                if (!waiting.viewers.Contains(viewer))
+                {
+                    waiting.viewers.Add(viewer);
+                }
             }
 
             // The replayed commands carry no Second or Gift, so those are copied separately.

@@ -30,12 +30,12 @@ namespace BradeVan.Core
         /// <summary>Karşıt komutun adı.</summary>
         public string Opposite;
 
-        /// <summary>Pozitif miktarı olduğu gibi, değilse varsayılanı döndürür.</summary>
+        /// <summary>Pozitif miktarı en küçük ile en büyük arasına alır, değilse varsayılanı döndürür.</summary>
         public int Clamp(int amount)
         {
-            // Zero or negative gives DefaultAmount; a positive amount passes through unchanged,
-            // e.g. 0 becomes the default and 250 stays 250.
-            return amount > 0 ? amount : DefaultAmount;
+            // Zero or negative gives DefaultAmount; a positive amount is kept within MinAmount and
+            // MaxAmount, e.g. 0 becomes the default and 250 with a MaxAmount of 20 becomes 20.
+            return amount > 0 ? System.Math.Max(MinAmount, System.Math.Min(amount, MaxAmount)) : DefaultAmount;
         }
 
         /// <summary>Miktarı etikete yerleştirir.</summary>

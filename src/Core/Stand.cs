@@ -51,11 +51,12 @@ namespace BradeVan.Core
             return best;
         }
 
-        // Teammates eligible for an enemy spawn this round, in the given order.
+        // Teammates eligible for an enemy spawn this round, in the given order; none unless at
+        // least two players are alive, so the last living player is never picked.
         public static List<int> Killable(IList<int> others, int aliveTotal)
         {
             var result = new List<int>();
-            if (others == null) return result;
+            if (others == null || aliveTotal < 2) return result;
             // The result is a new list, so the caller may change it without touching the input.
             result.AddRange(others);
             return result;
