@@ -1134,16 +1134,17 @@ namespace BradeVan
                 return;
             }
 
+            // A missing ScreenFromOthers setting counts as enabled.
+            bool optedOut = Plugin.ScreenFromOthers != null && !Plugin.ScreenFromOthers.Value;
+
             // The host runs ModlessScreen before the opt-out and gate checks below, so the opt-out
             // does not affect it; an event the gate holds runs it once, when it is replayed.
-            if (PhotonNetwork.IsMasterClient &&
-                (gate.Open || (Plugin.ScreenFromOthers != null && !Plugin.ScreenFromOthers.Value)))
+            if (PhotonNetwork.IsMasterClient && (gate.Open || optedOut))
             {
                 EffectsHost.ModlessScreen(effect, amount);
             }
 
-            // A missing ScreenFromOthers setting counts as enabled.
-            if (Plugin.ScreenFromOthers != null && !Plugin.ScreenFromOthers.Value)
+            if (optedOut)
             {
                 return;
             }
