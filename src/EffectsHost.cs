@@ -683,7 +683,7 @@ namespace BradeVan
                         var opt = new Photon.Realtime.RaiseEventOptions { TargetActors = new[] { to } };
                         // The event goes reliably to the chosen actor only. The receiving mod has
                         // to handle this same event code.
-                        Photon.Pun.PhotonNetwork.RaiseEvent(146, ev,
+                        Photon.Pun.PhotonNetwork.RaiseEvent(Wire.EventStandIn, ev,
                             opt, ExitGames.Client.Photon.SendOptions.SendReliable);
                         Plugin.Log.LogInfo("Vekil: " + def.Name + " " + amount + " → " + Name(other)
                             + (ack ? " (yanıt bekleniyor, " + rid + ")" : " (eski mod, yanıtsız)"));

@@ -58,7 +58,7 @@ namespace BradeVan
                 // 0 means no remote scream; otherwise this is the actor number of the targeted
                 // player's owner.
                 int scareTarget = scream && !mine && target.photonView != null ? target.photonView.OwnerActorNr : 0;
-                PhotonNetwork.RaiseEvent(144, Wire.EnemyBig(view.ViewID, s, scareTarget),
+                PhotonNetwork.RaiseEvent(Wire.EventEnemyBig, Wire.EnemyBig(view.ViewID, s, scareTarget),
                     new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
             }
             catch (Exception e)

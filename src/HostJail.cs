@@ -306,7 +306,7 @@ internal static class HostJail
             }
             // ReceiverGroup.All includes this client, so the host gets the event like everyone
             // else.
-            PhotonNetwork.RaiseEvent((byte)147,
+            PhotonNetwork.RaiseEvent(Core.Wire.EventBars,
                 Core.Wire.Bars(up, cell.BarsAt.x, cell.BarsAt.y, cell.BarsAt.z, cell.Axis.x, cell.Axis.z,
                           cell.Width, cell.Height, target),
                 new RaiseEventOptions { Receivers = ReceiverGroup.All },
@@ -552,7 +552,7 @@ internal static class HostJail
         try
         {
             // Others only, since this screen was set just above.
-            PhotonNetwork.RaiseEvent((byte)150, Core.Wire.JailList(actors, names, seconds),
+            PhotonNetwork.RaiseEvent(Core.Wire.EventJailList, Core.Wire.JailList(actors, names, seconds),
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others },
                 ExitGames.Client.Photon.SendOptions.SendReliable);
         }
@@ -594,7 +594,7 @@ internal static class HostJail
             // Without a valid actor number there is no one to address.
             if (actor <= 0) return;
             // Sent only to the jailed player's client.
-            PhotonNetwork.RaiseEvent((byte)145, Core.Wire.Jail(left, span),
+            PhotonNetwork.RaiseEvent(Core.Wire.EventJail, Core.Wire.Jail(left, span),
                 new RaiseEventOptions { TargetActors = new[] { actor } },
                 ExitGames.Client.Photon.SendOptions.SendReliable);
         }

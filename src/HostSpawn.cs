@@ -550,11 +550,10 @@ internal static class HostSpawn
             PhotonView view = Game.ViewOf(enemy) ?? enemy.GetComponent<PhotonView>();
             // 0 when the enemy has no PhotonView.
             int viewId = view != null ? view.ViewID : 0;
-            const byte EventCode = 143;
             object[] payload = Wire.Scare(head.x, head.y, head.z, viewId);
             // Only the victim's client receives the event.
             RaiseEventOptions options = new() { TargetActors = [actor] };
-            PhotonNetwork.RaiseEvent(EventCode, payload, options, SendOptions.SendReliable);
+            PhotonNetwork.RaiseEvent(Wire.EventScare, payload, options, SendOptions.SendReliable);
             Plugin.Log.LogInfo(
                 $"Jumpscare: efekt {target.name} (aktör {actor}) için gönderildi, görünüm {viewId}");
         }

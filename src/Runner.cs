@@ -361,7 +361,7 @@ namespace BradeVan
                     {
                         // Code 146 events were held by OnStandIn. Everything else here was held by
                         // OnScreenFx.
-                        try { if (e.Code == 146) OnStandIn(e); else OnScreenFx(e); }
+                        try { if (e.Code == Wire.EventStandIn) OnStandIn(e); else OnScreenFx(e); }
                         catch (Exception ex) { Plugin.Log.LogError("Bekleyen etki çalışmadı: " + ex); }
                     }
                 }
@@ -662,7 +662,7 @@ namespace BradeVan
                     }
 
                     PhotonNetwork.RaiseEvent(
-                        141,
+                        Wire.EventRequest,
                         Wire.Request("0.2.30", requestId, cmd.Def.Name, cmd.Amount, cmd.Viewer),
                         new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient },
                         SendOptions.SendReliable);
@@ -709,7 +709,7 @@ namespace BradeVan
                 string streamer = PhotonNetwork.LocalPlayer != null
                     ? Command.CleanName(PhotonNetwork.LocalPlayer.NickName ?? "yayıncı")
                     : "yayıncı";
-                PhotonNetwork.RaiseEvent(149,
+                PhotonNetwork.RaiseEvent(Wire.EventScreenFx,
                     Wire.ScreenFx(cmd.Def.Name, cmd.Amount, cmd.Second, cmd.Viewer, streamer),
                     new RaiseEventOptions { Receivers = ReceiverGroup.Others },
                     SendOptions.SendReliable);
@@ -792,7 +792,7 @@ namespace BradeVan
                 expectTeleports++;
             }
 
-            PhotonNetwork.RaiseEvent(141,
+            PhotonNetwork.RaiseEvent(Wire.EventRequest,
                 Wire.Request("0.2.30", requestId, cmd.Def.Name, cmd.Amount, cmd.Viewer),
                 new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient },
                 SendOptions.SendReliable);
@@ -803,16 +803,16 @@ namespace BradeVan
 
         public void OnEvent(EventData e)
         {
-            if (e.Code == 141) { OnRequest(e); return; }
-            if (e.Code == 142) { OnReply(e); return; }
-            if (e.Code == 143) { OnScare(e); return; }
-            if (e.Code == 144) { OnEnemyBig(e); return; }
-            if (e.Code == 145) { OnJail(e); return; }
-            if (e.Code == 146) { OnStandIn(e); return; }
-            if (e.Code == 147) { OnBars(e); return; }
-            if (e.Code == 148) { OnStandInDone(e); return; }
-            if (e.Code == 149) { OnScreenFx(e); return; }
-            if (e.Code == 150) OnJailList(e);
+            if (e.Code == Wire.EventRequest) { OnRequest(e); return; }
+            if (e.Code == Wire.EventReply) { OnReply(e); return; }
+            if (e.Code == Wire.EventScare) { OnScare(e); return; }
+            if (e.Code == Wire.EventEnemyBig) { OnEnemyBig(e); return; }
+            if (e.Code == Wire.EventJail) { OnJail(e); return; }
+            if (e.Code == Wire.EventStandIn) { OnStandIn(e); return; }
+            if (e.Code == Wire.EventBars) { OnBars(e); return; }
+            if (e.Code == Wire.EventStandInDone) { OnStandInDone(e); return; }
+            if (e.Code == Wire.EventScreenFx) { OnScreenFx(e); return; }
+            if (e.Code == Wire.EventJailList) OnJailList(e);
         }
 
         void OnRequest(EventData e)
@@ -877,11 +877,10 @@ namespace BradeVan
                 Plugin.Log.LogInfo("İstek reddedildi: " + data.Command + " " + e.Sender + " " + kodu);
             }
 
-            byte code = 142;
             object[] content = Wire.Reply(data.RequestId, kodu == null, kodu ?? marker);
 
             PhotonNetwork.RaiseEvent(
-                code,
+                Wire.EventReply,
                 content,
                 new RaiseEventOptions { TargetActors = new[] { e.Sender } },
                 SendOptions.SendReliable);
@@ -1011,7 +1010,7 @@ namespace BradeVan
             // Tell the host how it ended, so it can retry on another player.
             if (replyId > 0)
             {
-                PhotonNetwork.RaiseEvent(148,
+                PhotonNetwork.RaiseEvent(Wire.EventStandInDone,
                     Wire.StandInDone(replyId, result == null, result),
                     new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient },
                     SendOptions.SendReliable);
@@ -1104,7 +1103,7 @@ namespace BradeVan
 
             if (job.ReplyTo != 0)
             {
-                PhotonNetwork.RaiseEvent(142,
+                PhotonNetwork.RaiseEvent(Wire.EventReply,
                     Wire.Reply(job.ReplyId, result == null, result ?? site),
                     new RaiseEventOptions { TargetActors = new[] { job.ReplyTo } },
                     SendOptions.SendReliable);
