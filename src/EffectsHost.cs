@@ -584,7 +584,7 @@ namespace BradeVan
                 bool ready;
                 if (!Wire.TryReadProperty(raw, out version, out v, out ready) || version != 1)
                     return false;
-                return Wire.AtLeast(v, "0.2.11");
+                return Wire.AtLeast(v, Catalog.FastHostVersion);
             }
             catch { return false; }
         }
@@ -670,12 +670,12 @@ namespace BradeVan
                     string mver;
                     bool mready;
                     if (Wire.TryReadProperty(raw, out mv, out mver, out mready) && mv == 1
-                        && Wire.AtLeast(mver, "0.2.11"))
+                        && Wire.AtLeast(mver, Catalog.FastHostVersion))
                     {
                         // Targets on 0.2.20 or later get a fresh id and are stored in sent as
                         // "GONDERILDI". Older modded targets get id 0 and no reply is expected, so
                         // the send counts as done (null).
-                        bool ack = Wire.AtLeast(mver, "0.2.20");
+                        bool ack = Wire.AtLeast(mver, Catalog.AckVersion);
                         // The request id starts at 1 and is taken only for tracked sends, so 0
                         // always marks a send that expects no reply.
                         int rid = ack ? nextSent++ : 0;
@@ -724,7 +724,7 @@ namespace BradeVan
                 // Counts as modless when the property is missing or unreadable, or its version is
                 // below 0.2.20; the format version is not checked here. The local player, a
                 // missing owner and any exception all give false.
-                return !Wire.TryReadProperty(raw, out v, out ver, out ready) || !Wire.AtLeast(ver, "0.2.20");
+                return !Wire.TryReadProperty(raw, out v, out ver, out ready) || !Wire.AtLeast(ver, Catalog.AckVersion);
             }
             catch { return false; }
         }

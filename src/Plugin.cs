@@ -283,7 +283,7 @@ namespace BradeVan
     /// Peltelix integration for R.E.P.O. — BepInEx 5 mod.
     /// Opens a loopback HTTP server (127.0.0.1:&lt;Port&gt;) and executes commands ValmeLix sends.
     /// </summary>
-    [BepInPlugin("net.peltelix.repo", "Peltelix R.E.P.O.", "0.2.30")]
+    [BepInPlugin(Guid, "Peltelix R.E.P.O.", Version)]
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>

@@ -23,7 +23,7 @@ namespace BradeVan
 
         readonly ConcurrentQueue<Action> work = new ConcurrentQueue<Action>();
         readonly Pacer<Batch> pacer = new Pacer<Batch>();
-        readonly HostPolicy policy = new HostPolicy { ModVersion = "0.2.30" };
+        readonly HostPolicy policy = new HostPolicy { ModVersion = Plugin.Version };
         readonly Dictionary<int, string> pending = new Dictionary<int, string>();
         readonly PlayGate gate = new PlayGate();
         readonly List<EventData> heldRequests = new List<EventData>();
@@ -46,7 +46,7 @@ namespace BradeVan
         /// <summary>
         /// Holds this mod's own version until Refresh reads the host's.
         /// </summary>
-        volatile string hostVersion = "0.2.30";
+        volatile string hostVersion = Plugin.Version;
 
         string publishedProperty;
         string publishedReady;
@@ -138,7 +138,7 @@ namespace BradeVan
 
         public string StatusJson()
         {
-            return "{\"ok\":true,\"surum\":\"0.2.30\"" +
+            return "{\"ok\":true,\"surum\":\"" + Plugin.Version + "\"" +
                    ",\"odada\":" + (inRoom ? "true" : "false") +
                    ",\"host\":" + (masterOrSolo ? "true" : "false") +
                    ",\"seviye\":" + (inLevel ? "true" : "false") +
@@ -546,7 +546,7 @@ namespace BradeVan
 
             if (PhotonNetwork.InRoom)
             {
-                string property = Wire.PropertyValue("0.2.30", Plugin.Accepting.Value);
+                string property = Wire.PropertyValue(Plugin.Version, Plugin.Accepting.Value);
                 string ready = gate.Open ? "1" : "0";
                 // Properties are sent only when the value or the readiness changed, not every half
                 // second.
@@ -572,11 +572,11 @@ namespace BradeVan
                 // property.
                 hostModState = (int)(PhotonNetwork.IsMasterClient
                     ? HostMod.Ready
-                    : Router.ReadHost(hostProperty, "0.2.30"));
+                    : Router.ReadHost(hostProperty, Plugin.Version));
                 LogRoomMods();
                 // hostVersion is null when the host's property cannot be read.
                 hostVersion = PhotonNetwork.IsMasterClient
-                    ? "0.2.30"
+                    ? Plugin.Version
                     : Wire.TryReadProperty(hostProperty, out _, out string version, out _) ? version : null;
                 return;
             }
@@ -586,7 +586,7 @@ namespace BradeVan
             publishedProperty = null;
             publishedReady = null;
             hostModState = (int)HostMod.Ready;
-            hostVersion = "0.2.30";
+            hostVersion = Plugin.Version;
         }
 
         void Handle(Batch batch)
@@ -663,7 +663,7 @@ namespace BradeVan
 
                     PhotonNetwork.RaiseEvent(
                         Wire.EventRequest,
-                        Wire.Request("0.2.30", requestId, cmd.Def.Name, cmd.Amount, cmd.Viewer),
+                        Wire.Request(Plugin.Version, requestId, cmd.Def.Name, cmd.Amount, cmd.Viewer),
                         new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient },
                         SendOptions.SendReliable);
 
@@ -783,7 +783,7 @@ namespace BradeVan
             }
 
             // Only the host knows who is alive: ask it, if its mod is recent enough.
-            if (hostModState != (int)HostMod.Ready || !Wire.AtLeast(hostVersion, "0.2.11")) return false;
+            if (hostModState != (int)HostMod.Ready || !Wire.AtLeast(hostVersion, Catalog.FastHostVersion)) return false;
 
             int requestId = nextRequestId++;
             pending[requestId] = cmd.Viewer;
@@ -793,7 +793,7 @@ namespace BradeVan
             }
 
             PhotonNetwork.RaiseEvent(Wire.EventRequest,
-                Wire.Request("0.2.30", requestId, cmd.Def.Name, cmd.Amount, cmd.Viewer),
+                Wire.Request(Plugin.Version, requestId, cmd.Def.Name, cmd.Amount, cmd.Viewer),
                 new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient },
                 SendOptions.SendReliable);
             Toast(cmd.Viewer, cmd.Def.LabelFor(cmd.Amount) + "  (yayıncı ölü → yaşayan oyuncu)",
@@ -849,7 +849,7 @@ namespace BradeVan
             {
                 int amount = def.Clamp(data.Amount);
                 // Requesters older than 0.2.13 get a jumpscare with amount 0.
-                if (def.Name == "jumpscare" && !Wire.AtLeast(data.ModVersion, "0.2.13"))
+                if (def.Name == "jumpscare" && !Wire.AtLeast(data.ModVersion, Catalog.HordeAmountVersion))
                 {
                     amount = 0;
                 }
