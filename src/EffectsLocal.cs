@@ -382,7 +382,7 @@ namespace BradeVan
             // going while ShakeHold reports it running.
             held.ShakeUntil = (float)ShakeHold.Until(now, held.ShakeUntil, amount);
             SemiFunc.CameraShakeImpact(7.5f, 0.3f);
-            SemiFunc.CameraShake(5f, 0.25f);
+            SemiFunc.CameraShake(ShakeHold.Strength, ShakeHold.PushSeconds);
             Plugin.Log.LogInfo($"Titret: {held.ShakeUntil - now:0.0} sn");
             return null;
         }
@@ -455,7 +455,7 @@ namespace BradeVan
             // Komutla gelen yüzde varsa o, yoksa ayardaki değer.
             float n = darkPercent > 0
                 ? darkPercent / 100f
-                : (Plugin.DarkStrength != null ? Plugin.DarkStrength.Value : 0.9f);
+                : (Plugin.DarkStrength != null ? Plugin.DarkStrength.Value : Darkness.DefaultStrength);
             return Darkness.Strength(n);
         }
 
@@ -628,7 +628,7 @@ namespace BradeVan
                 }
                 if (ShakeHold.Running(now, held.ShakeUntil))
                 {
-                    SemiFunc.CameraShake(5f, 0.25f);
+                    SemiFunc.CameraShake(ShakeHold.Strength, ShakeHold.PushSeconds);
                 }
                 PlayerController pc = PlayerController.instance;
                 if (now < held.EnergyUntil && pc != null)

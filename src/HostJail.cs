@@ -245,7 +245,7 @@ internal static class HostJail
             cell.Center = A;
 
             // The gate stands 1.1 m from the cell point towards the door.
-            Vector3 gate = A + axis * 1.1f;
+            Vector3 gate = A + axis * Core.JailLayout.BarsAhead;
             // A horizontal direction across the truck, at right angles to the axis.
             Vector3 side = Vector3.Cross(Vector3.up, axis).normalized;
             float left = Ray(gate + lift, side, 4f);
@@ -475,7 +475,7 @@ internal static class HostJail
             float dist = Vector3.Distance(c.Who.transform.position, c.Cell);
             // Stops watching once he is jailed again, 3.5 m or more from the cell, or moved out
             // three times.
-            if (inCell || dist >= 3.5f || c.Tries >= 3) { checks.Remove(c); continue; }   // jailed again, or out for good
+            if (inCell || dist >= Core.JailReturn.InsideCell || c.Tries >= Core.JailSafety.MaxRechecks) { checks.Remove(c); continue; }   // jailed again, or out for good
             // Core.JailSafety.MoveAgain decides whether it is time to try again.
             if (Core.JailSafety.MoveAgain(dist, inCell, Now - c.At, c.Tries))
             {

@@ -675,7 +675,7 @@ internal static class HostSpawn
 
     /// <summary>How many enemies a horde brings by default.</summary>
     private static int HordeCount =>
-        HordeRules.ClampCount(Plugin.HordeCount != null ? Plugin.HordeCount.Value : 3);
+        HordeRules.ClampCount(Plugin.HordeCount != null ? Plugin.HordeCount.Value : HordeRules.DefaultCount);
 
     /// <summary>How many may be alive at once.</summary>
     private static int HordeMax =>
@@ -683,11 +683,11 @@ internal static class HostSpawn
 
     /// <summary>How long a spawned enemy chases before despawning.</summary>
     private static float HordeSeconds =>
-        HordeRules.ClampSeconds(Plugin.HordeSeconds != null ? Plugin.HordeSeconds.Value : 20f);
+        HordeRules.ClampSeconds(Plugin.HordeSeconds != null ? Plugin.HordeSeconds.Value : HordeRules.DefaultSeconds);
 
     /// <summary>How fast a spawned enemy runs.</summary>
     private static float HordeSpeed =>
-        HordeRules.ClampSpeed(Plugin.HordeSpeed != null ? Plugin.HordeSpeed.Value : 6f);
+        HordeRules.ClampSpeed(Plugin.HordeSpeed != null ? Plugin.HordeSpeed.Value : HordeRules.DefaultSpeed);
 
     /// <summary>Comma-separated enemy type names to pick from; empty means the level's own types.</summary>
     private static string HordeTypes =>
@@ -910,7 +910,7 @@ internal static class HostSpawn
             // Only where they could be straight-line close — anything farther cannot pass the
             // band. A point behind the player can still win on walking when a wall sits on the
             // direct line; the scoring picks the shortest walk.
-            if (path2 != null && straight <= 16f && Mathf.Abs(p.y - at.y) <= 3.5f)
+            if (path2 != null && straight <= 16f && Mathf.Abs(p.y - at.y) <= HordeRules.FloorGap)
             {
                 try
                 {
@@ -1027,7 +1027,7 @@ internal static class HostSpawn
 
         // Within 3.5 m only the chase target is set; the agent is left to the enemy's own
         // movement.
-        if (distance <= 3.5f) return;
+        if (distance <= HordeRules.AttackRange) return;
         EnemyNavMeshAgent agent = Game.NavOf(enemy);
         if (agent == null) return;
         try

@@ -83,7 +83,7 @@ namespace BradeVan
                 catch (Exception e) { Plugin.Log.LogWarning("Işınla: eşya bırakılamadı: " + e.Message); }
                 // Whatever the player holds is released, then there is a short pause before the
                 // move.
-                yield return new WaitForSecondsRealtime(0.15f);
+                yield return new WaitForSecondsRealtime(TeleportRules.DropFirst);
                 if (who == null || !Effects.LevelReady() || !EffectsHost.Alive(who) || HostJail.IsJailed(who)) yield break;
                 var spot = Spot(who.transform.position);
                 if (spot == null)
@@ -126,7 +126,7 @@ namespace BradeVan
                 .Select(p => new TeleportRules.Spot(
                     p.transform.position.x, p.transform.position.y, p.transform.position.z,
                     Game.Truck(p), Game.InStartRoom(p))).ToList(),
-                from.x, from.y, from.z, rnd, 15f);
+                from.x, from.y, from.z, rnd, TeleportRules.MinDistance);
             Vector3? fallback = null;
             var wall = LayerMask.GetMask("Default");
             // At most 16 candidates are tried. The first navmesh hit is kept as a fallback in case

@@ -20,7 +20,7 @@ namespace BradeVan
         /// <summary>
         /// Kept after Show so that Hide raises the bars back to the height they came down from.
         /// </summary>
-        static float height = 2.4f;
+        static float height = BradeVan.Core.JailLayout.DefaultHeight;
 
         public static bool Up => root != null;
         public static bool Solid { get; private set; }
@@ -50,7 +50,7 @@ namespace BradeVan
                 // Unity's cylinder is 2 units tall and 1 unit wide. A y scale of height/2 centred
                 // at height/2 therefore spans floor to top, and 0.035 gives a bar 3.5 cm thick.
                 foreach (var x in BradeVan.Core.JailLayout.BarOffsets(width))
-                    Piece(PrimitiveType.Cylinder, bars, new Vector3(x, height / 2f, 0f), new Vector3(0.035f, height / 2f, 0.035f), iron);
+                    Piece(PrimitiveType.Cylinder, bars, new Vector3(x, height / 2f, 0f), new Vector3(BradeVan.Core.JailLayout.BarThickness, height / 2f, BradeVan.Core.JailLayout.BarThickness), iron);
 
                 // yatay çubuklar: üstte, altta ve ortada
                 Piece(PrimitiveType.Cube, bars, new Vector3(0f, height - 0.05f, 0f), new Vector3(width, 0.1f, 0.12f), iron);

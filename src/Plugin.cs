@@ -341,13 +341,13 @@ namespace BradeVan
             EnemyScale = Config.Bind("Düşman", "Boyut", 1.4f,
                 "İzleyicinin çağırdığı düşmanların görünen boyutu (1 = normal, en çok " + 1.6f +
                 "). Çarpışma kutuları büyümez.");
-            HordeCount = Config.Bind("Korkut", "SuruSayisi", 3,
+            HordeCount = Config.Bind("Korkut", "SuruSayisi", HordeRules.DefaultCount,
                 "Her korkut hediyesinde yayıncının yakınında doğup üstüne koşan yaratık sayısı (hediye sayı göndermezse). Sınır yok.");
             HordeMax = Config.Bind("Korkut", "SuruEnFazla", 0,
                 "Sürüden aynı anda sahnede olabilecek en fazla yaratık. 0 = sınırsız (varsayılan).");
-            HordeSeconds = Config.Bind("Korkut", "SuruSuresi", 20f,
+            HordeSeconds = Config.Bind("Korkut", "SuruSuresi", HordeRules.DefaultSeconds,
                 "Sürü yaratıklarının kaç saniye sonra kendiliğinden kaybolacağı. Sınır yok.");
-            HordeSpeed = Config.Bind("Korkut", "SuruHizi", 6f,
+            HordeSpeed = Config.Bind("Korkut", "SuruHizi", HordeRules.DefaultSpeed,
                 "Sürü yaratıklarının koşu hızı, m/sn. Sınır yok.");
             HordeTypes = Config.Bind("Korkut", "SuruTurleri", "",
                 "Virgülle ayrılmış yaratık adları (örn. Tick,Head Grabber,Animal). Boşsa bölümdeki, gördüğüne saldıran tüm türler.");
@@ -357,7 +357,7 @@ namespace BradeVan
                 "İzleyicilerin çağırdığı düşmanlardan aynı anda sahnede olabilecek en fazla. 0 = sınırsız (varsayılan); bir sayı yazılırsa dolunca en eskisi gider.");
             ItemMax = Config.Bind("Eşya", "EnFazla", 0,
                 "İzleyicilerin düşürdüğü eşya ve değerlilerden sahnede olabilecek en fazla. 0 = sınırsız (varsayılan); bir sayı yazılırsa dolunca 'Sahne dolu'.");
-            DarkStrength = Config.Bind("Karanlık", "Yogunluk", 0.9f,
+            DarkStrength = Config.Bind("Karanlık", "Yogunluk", Darkness.DefaultStrength,
                 "Karanlık hediyesinin gücü (0–1; hediye yüzde göndermezse). 1'e yakın: neredeyse kapkaranlık, yakındaki şekiller zor seçilir. Yalnız yayıncının ekranı.");
             DarkFlashlight = Config.Bind("Karanlık", "FeneriKapat", true,
                 "Karanlık sürerken yayıncının el feneri kapalı kalsın (süre bitince geri gelir).");

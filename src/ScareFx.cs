@@ -192,7 +192,7 @@ namespace BradeVan
 
             // The timestamp moves only when the interval has passed, so the glitch repeats at its
             // own pace instead of every frame.
-            if (ScareHold.Due(now, lastGlitch, 0.6f))
+            if (ScareHold.Due(now, lastGlitch, ScareHold.GlitchEvery))
             {
                 lastGlitch = now;
                 Try("CameraGlitch", () =>
@@ -203,7 +203,7 @@ namespace BradeVan
                     }
                 });
             }
-            if (ScareHold.Due(now, lastSound, 1.2f))
+            if (ScareHold.Due(now, lastSound, ScareHold.SoundEvery))
             {
                 lastSound = now;
                 Try("AudioScare", () =>
