@@ -95,7 +95,7 @@ namespace BradeVan
             {
                 return "HAZIR_DEGIL";
             }
-            int key = ((UnityEngine.Object)ph).GetInstanceID();
+            int key = ph.GetInstanceID();
             if (!naturalMax.TryGetValue(key, out int natural))
             {
                 if (naturalMax.Count > 64)

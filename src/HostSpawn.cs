@@ -901,7 +901,7 @@ internal static class HostSpawn
             Plugin.Log.LogWarning($"Nav mesh okunamadı: {e.Message}");
         }
 
-        NavMeshPath path2 = fromNavMesh ? new NavMeshPath() : null;
+        NavMeshPath navPath = fromNavMesh ? new NavMeshPath() : null;
         var spots = new List<HordeRules.Spot>(points.Count);
         foreach (Vector3 p in points)
         {
@@ -910,14 +910,14 @@ internal static class HostSpawn
             // Only where they could be straight-line close — anything farther cannot pass the
             // band. A point behind the player can still win on walking when a wall sits on the
             // direct line; the scoring picks the shortest walk.
-            if (path2 != null && straight <= 16f && Mathf.Abs(p.y - at.y) <= HordeRules.FloorGap)
+            if (navPath != null && straight <= 16f && Mathf.Abs(p.y - at.y) <= HordeRules.FloorGap)
             {
                 try
                 {
                     // 999 marks a point with no complete walk. -1 means the walk was not measured.
-                    route = NavMesh.CalculatePath(standing, p, NavMesh.AllAreas, path2) &&
-                            path2.status == NavMeshPathStatus.PathComplete
-                        ? Length(path2)
+                    route = NavMesh.CalculatePath(standing, p, NavMesh.AllAreas, navPath) &&
+                            navPath.status == NavMeshPathStatus.PathComplete
+                        ? Length(navPath)
                         : 999f;
                 }
                 catch

@@ -26,19 +26,19 @@ internal static class JailList
     // arrived; an entry that has run out meanwhile is dropped rather than shown at zero.
     public static List<string> Lines(int myActor)
     {
-        var out_ = new List<string>();
+        var lines = new List<string>();
         double now = Time.realtimeSinceStartupAsDouble;
         // After four seconds with no new list, nothing is shown.
-        if (now - heardAt > STALE) return out_;   // nobody's been telling this screen anything
+        if (now - heardAt > STALE) return lines;   // nobody's been telling this screen anything
         double elapsed = now - setAt;
         for (int i = 0; i < actors.Length; i++)
         {
             if (actors[i] == myActor) continue;    // that one is on the countdown in the corner
             // For example, 30 seconds sent 2.4 s ago shows as 28.
             long left = (long)Math.Ceiling(seconds[i] - elapsed);
-            if (left > 0) out_.Add(Core.Command.CleanName(names[i]) + ": " + Core.JailTime.Clock(left));
+            if (left > 0) lines.Add(Core.Command.CleanName(names[i]) + ": " + Core.JailTime.Clock(left));
         }
-        return out_;
+        return lines;
     }
 
     private static int[] actors = new int[0];

@@ -960,9 +960,9 @@ namespace BradeVan
                 return;
             }
 
-            if (Wire.TryReadJail(e.CustomData, out int actor, out int seconds))
+            if (Wire.TryReadJail(e.CustomData, out int secondsLeft, out int span))
             {
-                JailHud.Set(actor, seconds);
+                JailHud.Set(secondsLeft, span);
             }
         }
 

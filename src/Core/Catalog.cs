@@ -292,7 +292,7 @@ namespace BradeVan.Core {
 
         /// <summary>Seconds a client waits between sending the same command
         /// to a host of at least <see cref="FastHostVersion"/>.</summary>
-        public static double PaceSeconds0211(CommandDef def) {
+        public static double FastHostPaceSeconds(CommandDef def) {
             // Burst commands get the shortest pace (0.05 s) before the name switch. titret has no
             // burst rule and jumpscare is Host, so both still reach their own cases.
             if (def == null) return 0;
@@ -322,7 +322,7 @@ namespace BradeVan.Core {
             // waits 4 s and every other command waits its own cooldown capped at 1 s, e.g. titret
             // 0.5 and oldur 1.
             if (Wire.AtLeast(hostVersion, FreeHostVersion)) return 0;
-            if (Wire.AtLeast(hostVersion, FastHostVersion)) return PaceSeconds0211(def);
+            if (Wire.AtLeast(hostVersion, FastHostVersion)) return FastHostPaceSeconds(def);
             if (def.Name == "jumpscare") return 4;
             return Math.Min(def.CooldownSeconds, 1);
         }

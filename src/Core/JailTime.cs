@@ -147,7 +147,7 @@ namespace BradeVan.Core
         {
             float dx = a[0] - b[0], dy = a[1] - b[1], dz = a[2] - b[2];
             // Full 3D distance, height included.
-            return (float)Math.Sqrt((double)(dx * dx + dy * dy + dz * dz));
+            return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
     }
 

@@ -29,7 +29,7 @@ namespace BradeVan.Core
                 var key = requester + "/" + def.Name;
                 // Repeating the same command sooner than half its pace is refused. A pace of 10 s
                 // means a 5 s minimum.
-                if (last.TryGetValue(key, out var previous) && nowSeconds - previous < Catalog.PaceSeconds0211(def) * 0.5)
+                if (last.TryGetValue(key, out var previous) && nowSeconds - previous < Catalog.FastHostPaceSeconds(def) * 0.5)
                     return false;
                 if (!window.TryGetValue(requester, out var queue)) window[requester] = queue = new Queue<double>();
                 while (queue.Count > 0 && nowSeconds - queue.Peek() >= 60.0) queue.Dequeue();
