@@ -6,7 +6,7 @@ namespace BradeVan.Tests
 {
     /// <summary>
     /// The gifts on the streamer (Scope Local) in a fresh single-player level, each sent over HTTP
-    /// and read back from the world; then the rules they rest on (A7: waiting, merging, death).
+    /// and read back from the world; then the rules they rest on (waiting, merging, death).
     /// </summary>
     [Collection("mod")]
     public class LocalTests

@@ -16,7 +16,7 @@ using Xunit;
 namespace BradeVan.Tests
 {
     /// <summary>
-    /// The jobs of two games in one room (JOBS.md E) that the one loaded mod can show: it hosts a
+    /// The jobs of two games in one room that the one loaded mod can show: it hosts a
     /// room (or joins one) on loopback, and the test is the other player, speaking the room's wire
     /// protocol and the mod's events (Core.Wire) from its own connection.
     /// </summary>

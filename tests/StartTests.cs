@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BradeVan.Tests
 {
-    /// <summary>Jobs A1–A6 on the mod loaded once for the run (secret from BRADEVAN_SECRET).</summary>
+    /// <summary>The start jobs on the mod loaded once for the run (secret from BRADEVAN_SECRET).</summary>
     [Collection("mod")]
     public class StartTests
     {
@@ -25,7 +25,7 @@ namespace BradeVan.Tests
             Assert.Contains("\"ok\":true", body);
         }
 
-        // A1: the log names the port, calisan.json says who runs where, the config holds every setting.
+        // Start: the log names the port, calisan.json says who runs where, the config holds every setting.
         [Fact]
         public void Start_logs_port_writes_running_file_and_full_config()
         {
@@ -42,7 +42,7 @@ namespace BradeVan.Tests
             Assert.Equal("3", Child.Setting(cfg, "Korkut", "SuruSayisi"));
         }
 
-        // A2: durum follows the level and the accepting setting (F8, saved to the config at once).
+        // Status: durum follows the level and the accepting setting (F8, saved to the config at once).
         [Fact]
         public void Durum_follows_level_and_accepting()
         {
@@ -65,7 +65,7 @@ namespace BradeVan.Tests
             Assert.Contains("\"kabul\":true", host.Get("/durum", token: false).Body);
         }
 
-        // A3: past the read-only routes, Token(secret) is needed; browsers and other methods are refused.
+        // Secret: past the read-only routes, Token(secret) is needed; browsers and other methods are refused.
         [Theory]
         [InlineData("GET", null, null, 401, "TOKEN_INVALID")]
         [InlineData("GET", "yanlis", null, 401, "TOKEN_INVALID")]
@@ -80,7 +80,7 @@ namespace BradeVan.Tests
             Assert.Contains($"\"reason\":\"{reason}\"", body);
         }
 
-        // A4: the blank capture is written on the next frame at the path the answer names.
+        // Screenshot: the blank capture is written on the next frame at the path the answer names.
         [Fact]
         public void Ekran_writes_a_png_at_the_answered_path()
         {
@@ -93,7 +93,7 @@ namespace BradeVan.Tests
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(file)[..4]);
         }
 
-        // A5: a step answers at once and runs on the next frame; an unknown step is refused.
+        // Test steps: a step answers at once and runs on the next frame; an unknown step is refused.
         [Theory]
         [InlineData("sifresiz", 200, "dene/sifresiz: şifre sayfası yok")]
         [InlineData("baslat", 200, "dene/baslat: lobi sayfası yok")]
@@ -113,7 +113,7 @@ namespace BradeVan.Tests
     /// <summary>Jobs that need their own config or port: the start run as a child process.</summary>
     public class StartChildTests
     {
-        // A1: a second instance on the loaded mod's port logs the error, shows its toast, stays loaded.
+        // Start: a second instance on the loaded mod's port logs the error, shows its toast, stays loaded.
         [Fact]
         public void Second_instance_on_a_taken_port_stays_loaded()
         {
@@ -128,7 +128,7 @@ namespace BradeVan.Tests
             Assert.Equal(0, c.Quit());
         }
 
-        // A3 with the config's secret or anahtar.txt; a gift at the main menu is held; A1: calisan.json goes at quit.
+        // The secret from the config or anahtar.txt; a gift at the main menu is held; calisan.json goes at quit.
         [Theory]
         [InlineData("ayar")]
         [InlineData("dosya")]
@@ -151,7 +151,7 @@ namespace BradeVan.Tests
             Assert.False(File.Exists(c.Running));
         }
 
-        // A6: closed commands answer 403, an unknown name is warned; old limits move to 0 once.
+        // Settings: closed commands answer 403, an unknown name is warned; old limits move to 0 once.
         [Fact]
         public void Closed_commands_and_old_limits_from_the_config()
         {
